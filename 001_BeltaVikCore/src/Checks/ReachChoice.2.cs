@@ -1,0 +1,8 @@
+namespace BeltaVik.Core.Checks;
+
+public enum ReachChoice
+{
+    OpenPorts,
+    AsIs,
+    Skip,
+}

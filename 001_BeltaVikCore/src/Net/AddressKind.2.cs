@@ -1,0 +1,13 @@
+namespace BeltaVik.Core.Net;
+
+public enum AddressKind
+{
+    Public,
+    Private,
+    Shared,
+    Loopback,
+    LinkLocal,
+    UniqueLocal,
+    Reserved,
+    Unspecified,
+}

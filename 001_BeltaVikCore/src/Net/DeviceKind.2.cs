@@ -1,0 +1,3 @@
+namespace BeltaVik.Core.Net;
+
+public enum DeviceKind { Computer, Phone }

@@ -1,0 +1,9 @@
+namespace BeltaVik.Core.Net;
+
+public enum LinkKind
+{
+    Unknown,
+    Wifi,
+    Cable,
+    Mobile,
+}

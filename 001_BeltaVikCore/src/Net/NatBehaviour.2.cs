@@ -1,0 +1,9 @@
+namespace BeltaVik.Core.Net;
+
+public enum NatBehaviour
+{
+    Unknown,
+    None,
+    Easy,
+    Hard,
+}

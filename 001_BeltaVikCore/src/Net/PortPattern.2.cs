@@ -1,0 +1,10 @@
+namespace BeltaVik.Core.Net;
+
+public enum PortPattern
+{
+    Unknown,
+    Kept,
+    InOrder,
+    Block,
+    Scattered,
+}

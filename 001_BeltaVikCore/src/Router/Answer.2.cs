@@ -1,0 +1,8 @@
+namespace BeltaVik.Core.Router;
+
+public enum Answer
+{
+    Silent,
+    Answered,
+    Refused,
+}

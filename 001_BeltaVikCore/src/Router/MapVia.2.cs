@@ -1,0 +1,9 @@
+namespace BeltaVik.Core.Router;
+
+public enum MapVia
+{
+    None,
+    Upnp,
+    NatPmp,
+    Pcp,
+}

@@ -1,0 +1,27 @@
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+
+namespace BeltaVik.App.Services;
+
+/// <summary>A one-way binding to a translated phrase, refreshed whenever the language changes.</summary>
+public sealed class TrExtension : MarkupExtension
+{
+    public TrExtension()
+    {
+    }
+
+    public TrExtension(string key) => Key = key;
+
+    public string? Key { get; set; }
+
+    public override object ProvideValue(IServiceProvider serviceProvider)
+    {
+        var binding = new ReflectionBindingExtension($"[{Key}]")
+        {
+            Mode = BindingMode.OneWay,
+            Source = Localizer.Instance,
+        };
+        return binding.ProvideValue(serviceProvider);
+    }
+}
