@@ -69,9 +69,9 @@ public class CheckRunner
         {
             var echo4 = await v4; var echo6 = await v6;
             run.PublicV4 = echo4?.Address; run.PublicV6 = echo6?.Address;
-            run.BlockV4 = echo4?.Block == null ? null
+            run.BlockV4 = string.IsNullOrEmpty(echo4?.Block) ? null
                 : new RegistryBlock { Name = echo4.Block, Country = echo4.BlockCountry };
-            run.BlockV6 = echo6?.Block == null ? null
+            run.BlockV6 = string.IsNullOrEmpty(echo6?.Block) ? null
                 : new RegistryBlock { Name = echo6.Block, Country = echo6.BlockCountry };
             await Task.WhenAll(connection, router);
             var sa = await ServerProbe.ServerAddresses(ct);
@@ -105,13 +105,13 @@ public class CheckRunner
         {
             await connection;
             run.Stun = await Net.Stun.Compare(
-                ("stun.nextcloud.com", 443),
-                ("probe.example", 3478),
+                (Endpoints.SecondStunHost, Endpoints.SecondStunPort),
+                (Endpoints.StunHost, Endpoints.StunPort),
                 run.Local, ct);
 
             await addresses;
             if (!run.OwnNetwork)
-                run.Stun.Ports = await Net.Stun.Ports(("probe.example", 3478), 16, ct);
+                run.Stun.Ports = await Net.Stun.Ports((Endpoints.StunHost, Endpoints.StunPort), 16, ct);
 
             await nat;
             if (run.Stun.Ports != null)
@@ -124,7 +124,7 @@ public class CheckRunner
             if (run.Stun.Ports != null)
                 _ = Task.Run(async () =>
                 {
-                    await Net.Stun.Lifetime(("probe.example", 3478),
+                    await Net.Stun.Lifetime((Endpoints.StunHost, Endpoints.StunPort),
                         run.Stun.Ports!, [30, 120], ct);
                     Emit(Verdicts.Behaviour(run.Stun, run.Nat, run.OwnNetwork));
                 }, ct);
@@ -154,7 +154,7 @@ public class CheckRunner
         Task speed = Step(CheckId.Speed, async () =>
         {
             await Task.WhenAll(onlineDone, nat, behaviour, mail, names);
-            if (run.Online?.State is not (OnlineState.NearZero or OnlineState.Rewritten))
+            if (run.Online?.State is not (OnlineState.Online or OnlineState.Rewritten))
             { Emit(new Finding { Id = CheckId.Speed, Outcome = Outcome.Unknown, Summary = "SpeedOffline" }); return; }
             if (run.OwnNetwork)
             { Emit(new Finding { Id = CheckId.Speed, Outcome = Outcome.Unknown, Summary = "ReachOwnNetwork" }); return; }
@@ -183,8 +183,8 @@ public class CheckRunner
                 PublicV4 = run.PublicV4, PublicV6 = run.PublicV6,
                 Asn = network,
                 Nat = run.Nat.ToString(),
-                PortLow = run.Stun?.Ports?.Pattern is PortPattern.Sequential or PortPattern.Fixed ? run.Stun.Ports.Low : 0,
-                PortHigh = run.Stun?.Ports?.Pattern is PortPattern.Sequential or PortPattern.Fixed ? run.Stun.Ports.High : 0,
+                PortLow = run.Stun?.Ports?.Pattern is PortPattern.InOrder or PortPattern.Block ? run.Stun.Ports.Low : 0,
+                PortHigh = run.Stun?.Ports?.Pattern is PortPattern.InOrder or PortPattern.Block ? run.Stun.Ports.High : 0,
             });
             Emit(Verdicts.Provider(knowledge, run.NetworkV4, run.NetworkV6, run.BlockV4, run.BlockV6,
                 run.PublicV4 != null || run.PublicV6 != null || run.NetworkV4 != null,

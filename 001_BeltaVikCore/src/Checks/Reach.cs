@@ -128,7 +128,7 @@ public class Reach
                 var local = run.Local?.LocalV4;
                 // Mappings are tried only for IPv4 and only when the router answered and a local
                 // IPv4 address is known, so IPv6 is never mapped here.
-                if (choice == ReachChoice.Everything && ticket4.Data != null && run.Router is { AnyAnswer: true } && local != null)
+                if (choice == ReachChoice.OpenPorts && ticket4.Data != null && run.Router is { AnyAnswer: true } && local != null)
                 {
                     // One mapping per door, all pointing at the answerer; each one made is remembered until it is
                     // removed again below.

@@ -53,7 +53,7 @@ public class ServerProbe
     /// </summary>
     public async Task<OnlineReport> Online(CancellationToken ct)
     {
-        var names = Resolves("service.example", ct);
+        var names = Resolves(Endpoints.Host, ct);
         var info = Info(ct);
         var web = Plain(ct);
         // Each of the three tasks catches its own errors, so the Result reads below are completed
@@ -64,7 +64,7 @@ public class ServerProbe
         {
             // HTTPS works, but a plain HTTP probe that did not come back as the server itself
             // marks the connection as Redirected, with the other host when there was a redirect.
-            return new OnlineReport { State = portal == false ? OnlineState.Redirected : OnlineState.Online, Server = info.Result, Portal = where };
+            return new OnlineReport { State = portal == false ? OnlineState.Rewritten : OnlineState.Online, Server = info.Result, Portal = where };
         }
         if (portal == false)
         {
@@ -72,9 +72,9 @@ public class ServerProbe
             // another host gives Captive with that host as Portal.
             return new OnlineReport { State = OnlineState.Captive, Portal = where };
         }
-        // Nothing answered: a name that still resolves means the server is Blocked, and no
-        // resolution means Offline.
-        return new OnlineReport { State = names.Result ? OnlineState.Blocked : OnlineState.Offline };
+        // Nothing answered: a name that still resolves means the line is Offline, and no
+        // resolution means NoNames.
+        return new OnlineReport { State = names.Result ? OnlineState.Offline : OnlineState.NoNames };
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ public class ServerProbe
         {
             // FirstOrDefault gives null when the lookup returns no IPv4 address, just as a failed
             // lookup does.
-            return (await Dns.GetHostAddressesAsync("v4.service.example", System.Net.Sockets.AddressFamily.InterNetwork, ct)).FirstOrDefault();
+            return (await Dns.GetHostAddressesAsync(Endpoints.HostV4, System.Net.Sockets.AddressFamily.InterNetwork, ct)).FirstOrDefault();
         }
         catch (Exception) when (!ct.IsCancellationRequested) { return null; }
     }
@@ -198,7 +198,7 @@ public class ServerProbe
     /// </summary>
     public static async Task<IPAddress[]> ServerAddresses(CancellationToken ct)
     {
-        try { return await Dns.GetHostAddressesAsync("service.example", ct); }
+        try { return await Dns.GetHostAddressesAsync(Endpoints.Host, ct); }
         catch (Exception) when (!ct.IsCancellationRequested) { return []; }
     }
 
@@ -242,14 +242,14 @@ public class ServerProbe
             timeout.CancelAfter(Patience);
             // ResponseHeadersRead returns once the headers arrive, because the verdict needs only
             // the status, Location and content type.
-            using var response = await plain.GetAsync("http://service.example/api/info", HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            using var response = await plain.GetAsync($"http://{Endpoints.Host}{Endpoints.Server.GET_Info}", HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             var redirect = response.Headers.Location;
             if ((int)response.StatusCode is >= 300 and < 400 && redirect != null)
             {
-                var target = redirect.IsAbsoluteUri ? redirect : new Uri(new Uri("http://service.example"), redirect);
+                var target = redirect.IsAbsoluteUri ? redirect : new Uri(new Uri($"http://{Endpoints.Host}"), redirect);
                 // Only an https target on the same host counts as the server's own upgrade; an
                 // http redirect, even to the same host, returns that host as Where.
-                var upgraded = target.Scheme == Uri.UriSchemeHttps && string.Equals(target.Host, "service.example", StringComparison.OrdinalIgnoreCase);
+                var upgraded = target.Scheme == Uri.UriSchemeHttps && string.Equals(target.Host, Endpoints.Host, StringComparison.OrdinalIgnoreCase);
                 return (upgraded, upgraded ? null : target.Host);
             }
 

@@ -86,8 +86,8 @@ public static class Uses
 		var measured = run.Reach?.V4;
 		if (measured != null)
 		{
-			if (measured.Ports.Any(p => p.Outcome == ProbeOutcome.Open)) return Inbound.Measured;
-			if (run.Reach!.Choice == AnswerChoice.Diagnosis && run.Reach.Mappings.Any(m => m.Done)) return Inbound.Blocked;
+			if (measured.Ports.Any(p => p.Outcome == ProbeOutcome.Reached)) return Inbound.Measured;
+			if (run.Reach!.Choice == ReachChoice.OpenPorts && run.Reach.Mappings.Any(m => m.Done)) return Inbound.Blocked;
 		}
 		return run.Nat switch
 		{
@@ -102,7 +102,7 @@ public static class Uses
 	{
 		var measured = run.Reach?.V6;
 		if (measured != null)
-			return measured.Ports.Any(p => p.Outcome == ProbeOutcome.Open) ? Inbound.Measured : Inbound.Blocked;
+			return measured.Ports.Any(p => p.Outcome == ProbeOutcome.Reached) ? Inbound.Measured : Inbound.Blocked;
 		var address = run.PublicV6 != null && run.Local?.Active?.Addresses.Any(a => Addresses.SameAddress(a, run.PublicV6)) == true;
 		return address ? Inbound.Likely : run.PublicV6 != null ? Inbound.Unknown : Inbound.Blocked;
 	}
@@ -179,7 +179,7 @@ public static class Uses
 			return f;
 		}
 		// Mail comes in over IPv4; with no way in there, it has to be relayed both ways.
-		if (v4 is Inbound.Blocked or Inbound.NotNow)
+		if (v4 is Inbound.Blocked)
 		{
 			f.Verdict = UseVerdict.Workaround;
 			f.Reason = "UseReasonBlocked";

@@ -511,8 +511,8 @@ public static class Verdicts
         }
 
         // A family counts as reachable when at least one of its ports was found listening.
-        var v4Listening = reach.V4?.Ports.Any(p => p.Outcome == ProbeOutcome.Listening) == true;
-        var v6Listening = reach.V6?.Ports.Any(p => p.Outcome == ProbeOutcome.Listening) == true;
+        var v4Listening = reach.V4?.Ports.Any(p => p.Outcome == ProbeOutcome.Reached) == true;
+        var v6Listening = reach.V6?.Ports.Any(p => p.Outcome == ProbeOutcome.Reached) == true;
         // The verdict is chosen in this order. IPv4 listening is `Good` whatever IPv6 did, and
         // IPv6 alone is `Caution`. With neither, a failed attempt after mappings were made is
         // `Bad`, leaving the line as it is is `Bad`, and anything else is `Caution`.
@@ -523,7 +523,7 @@ public static class Verdicts
             (true, false) => (Outcome.Good, "ReachV4"),
             (false, true) => (Outcome.Caution, "ReachV6Only"),
             _ when reach.Choice == ReachChoice.OpenPorts && anyMapping => (Outcome.Bad, "ReachBlockedAfterMapping"),
-            _ when reach.Choice == ReachChoice.LeaveAsIs => (Outcome.Bad, "ReachNoMapping"),
+            _ when reach.Choice == ReachChoice.AsIs => (Outcome.Bad, "ReachNoMapping"),
             _ => (Outcome.Caution, "ReachNothingAsIs"),
         };
 
@@ -532,7 +532,7 @@ public static class Verdicts
         foreach (var mapping in reach.Mappings)
             finding.WithKey("FactMapping", mapping.Done ? "ValueMapped" : "ValueNotMapped",
                 mapping.ExternalPort.ToString(CultureInfo.InvariantCulture), $"{mapping.Via}", mapping.Error.ToString(CultureInfo.InvariantCulture));
-        // The value key is "Probe" plus the outcome's enum name, for example "ProbeListening".
+        // The value key is "Probe" plus the outcome's enum name, for example "ProbeReached".
         foreach (var port in reach.V4?.Ports ?? ([]))
             finding.WithKey("FactReachV4", $"Probe{port.Outcome}", port.Port.ToString(CultureInfo.InvariantCulture));
         foreach (var port in reach.V6?.Ports ?? ([]))
@@ -551,7 +551,7 @@ public static class Verdicts
         if (route.Count > 0) finding.With("FactRouteBack", string.Join(" → ", route.Select(h => h.Name ?? h.Address ?? "*")));
         // Something answered the probe on a web port without the tool having asked for any mapping: the line
         // has its own interception.
-        if (reach.V4?.Ports.Any(p => p.Outcome == ProbeOutcome.Open && p.Port is 80 or 443) == true && anyMapping is false)
+        if (reach.V4?.Ports.Any(p => p.Outcome == ProbeOutcome.OpenNotYou && p.Port is 80 or 443) == true && anyMapping is false)
             finding.WithKey("FactHint", "HintSomethingAnswers");
         return finding;
     }
@@ -611,7 +611,7 @@ public static class Verdicts
             // them, in either language's word order.
             finding.Facts.Add(new Fact { Label = "FactList", Key = listing.State switch
             {
-                ListingState.NotListed => "ValueNotListed",
+                ListingState.Clean => "ValueNotListed",
                 ListingState.Listed when listing.Residential => "ValueListedHome",
                 ListingState.Listed when listing.Wide => "ValueListedNetwork",
                 ListingState.Listed => "ValueListed",

@@ -15,8 +15,3 @@ public class Carrier
     public string? MccMnc { get; set; }
     public string? Name { get; set; }
 }
-
-[JsonSerializable(typeof(List<Carrier>))]
-[JsonSerializable(typeof(List<ObservedNetwork>))]
-[JsonSerializable(typeof(ProviderProfile))]
-internal sealed partial class KnowledgeJsonContext : JsonSerializerContext;

@@ -15,14 +15,6 @@ using System.Text;
 
 namespace BeltaVik.Core.Knowledge;
 
-/// <summary>What a registry administers a block <i>as</i> — the status is the registry's own word.</summary>
-public enum BlockStatus
-{
-    Allocated,
-    Assigned,
-    Reserved,
-}
-
 /// <summary>One block the registries have delegated or reserved, plain words and all.</summary>
 public class RegistryBlock
 {
@@ -151,7 +143,7 @@ public sealed class RegistryTable : IDisposable
         {
             at += AsnTable.ReadBig(r);
             var b = r.ReadByte();
-            // Byte 0 means no block; otherwise the byte is the status plus one, so Reserved is
+            // Byte 0 means no block; otherwise the byte is the status plus one, so Assigned is
             // stored as 3 and read back as 2. The writer stores null names and countries as "", so
             // they come back as empty strings.
             list.Add((at, b == 0 ? null : new RegistryBlock { Status = (BlockStatus)(b - 1), Name = r.ReadString(), Country = r.ReadString() }));

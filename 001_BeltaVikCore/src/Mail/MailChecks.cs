@@ -81,7 +81,7 @@ public static partial class MailChecks
 
     private static async Task Port25(MailReport report, CancellationToken ct)
     {
-        var anyAnswer = false;
+        var tried = false;
         foreach (var (host, label) in MailHosts)
         {
             report.Tried.Add(label);
@@ -92,6 +92,7 @@ public static partial class MailChecks
                     host, AddressFamily.InterNetwork, ct);
                 if (addresses.Length == 0)
                     continue; // nothing to connect to is *no line* to say, not blocked
+                tried = true; // refused, dropped or answered by something else: the path blocks it
 
                 using var client = new TcpClient(AddressFamily.InterNetwork);
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -113,7 +114,6 @@ public static partial class MailChecks
                     report.Banner = label;
                     return;
                 }
-                anyAnswer = true; // answered, but not with a mail service
             }
             catch when (!ct.IsCancellationRequested)
             {
@@ -121,7 +121,7 @@ public static partial class MailChecks
             }
         }
 
-        report.Port25 = anyAnswer ? PortState.Answered : PortState.Unreachable;
+        report.Port25 = tried ? PortState.Blocked : PortState.Unknown;
     }
 
     private static async Task Reverse(MailReport report, IPAddress address,
@@ -161,13 +161,13 @@ public static partial class MailChecks
             {
                 var answers = await Dns.GetHostAddressesAsync(
                     $"{reversed}.{list.Zone}.", AddressFamily.InterNetwork, ct);
-                return new Listing(list.Name, answers.Length > 0);
+                return new Listing { List = list.Name, State = answers.Length > 0 ? ListingState.Listed : ListingState.Clean };
             }
             catch when (!ct.IsCancellationRequested)
             {
                 // NXDOMAIN is an *answer* for a DNSBL ("not listed"), and a timeout is
                 // the resolver being broken, not "listed".
-                return new Listing(list.Name, false);
+                return new Listing { List = list.Name, State = ListingState.Clean };
             }
         }))).ToList();
     }

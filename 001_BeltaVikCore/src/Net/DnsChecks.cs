@@ -3,6 +3,7 @@ namespace BeltaVik.Core.Net;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using BeltaVik.Shared;
 
 public class DnsReport
 {
@@ -19,10 +20,10 @@ public static class DnsChecks
     public static async Task<DnsReport> Run(LocalSnapshot local, CancellationToken ct)
     {
         var report = new DnsReport { Resolvers = local.Dns };
-        var known = Resolves("beltavik.example", AddressFamily.InterNetwork, ct);
+        var known = Resolves(Endpoints.Host, AddressFamily.InterNetwork, ct);
         var broken = Resolves(BrokenSignature, AddressFamily.InterNetwork, ct);
-        var missing = Resolves($"beltavik-{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6))}.beltavik.example", AddressFamily.InterNetwork, ct);
-        var v6 = Resolves("v6.beltavik.example", AddressFamily.InterNetworkV6, ct);
+        var missing = Resolves($"beltavik-{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6))}.{Endpoints.Host}", AddressFamily.InterNetwork, ct);
+        var v6 = Resolves(Endpoints.HostV6, AddressFamily.InterNetworkV6, ct);
         await Task.WhenAll(known, broken, missing, v6);
 
         if (known.Result != true) return report;

@@ -86,7 +86,7 @@ public static class SpeedCheck
     {
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync("beltavik.example", ct);
+            var addresses = await Dns.GetHostAddressesAsync(Endpoints.Host, ct);
             // No resolved address, or any connect failure or 3-second timeout, gives 0 instead of
             // an error.
             if (addresses.Length == 0) return 0;

@@ -39,9 +39,9 @@ public static class Stun
 
         if (mappedA == null || mappedB == null) return report;
         var natted = local.Active?.Addresses.Any(a => Addresses.SameAddress(a, mappedA.Address.ToString())) == true;
-        report.Behaviour = natted && mappedA.Port == report.LocalPort ? NatBehaviour.NotNatted
-                         : mappedA.Equals(mappedB) ? NatBehaviour.EndpointIndependent
-                         : NatBehaviour.EndpointDependent;
+        report.Behaviour = natted && mappedA.Port == report.LocalPort ? NatBehaviour.None
+                         : mappedA.Equals(mappedB) ? NatBehaviour.Easy
+                         : NatBehaviour.Hard;
         return report;
     }
 
@@ -119,11 +119,11 @@ public static class Stun
         report.High = sorted[^1];
         var kept = mapped.Where((p, i) => p == report.Locals[i]).Count();
         var holes = sorted.Zip(sorted.Skip(1), (a, b) => b - a).ToList();
-        report.Pattern = kept * 5 >= mapped.Count                ? PortPattern.PreservesPorts
-                       : holes.Max() < 50                        ? PortPattern.Contiguous
-                       : report.High - report.Low < 16384        ? PortPattern.Range
-                       :                                           PortPattern.Stretch;
-        if (report.Pattern is not (PortPattern.Contiguous or PortPattern.Range)) return;
+        report.Pattern = kept * 5 >= mapped.Count                ? PortPattern.Kept
+                       : holes.Max() < 50                        ? PortPattern.InOrder
+                       : report.High - report.Low < 16384        ? PortPattern.Block
+                       :                                           PortPattern.Scattered;
+        if (report.Pattern is not (PortPattern.InOrder or PortPattern.Block)) return;
         // The block size is the smallest power of two whose aligned block covers the combined span.
         var low = earlierLow > 0 ? Math.Min(earlierLow, report.Low) : report.Low;
         var high = earlierHigh > 0 ? Math.Max(earlierHigh, report.High) : report.High;

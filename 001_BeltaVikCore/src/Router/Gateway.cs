@@ -200,7 +200,7 @@ public static class Gateway {
 
     static bool IsLocal(Uri uri) => uri.Scheme == Uri.UriSchemeHttp
         && IPAddress.TryParse(uri.Host, out IPAddress? host)
-        && Addresses.Classify(host) is AddressKind.Private or AddressKind.LinkLocal or AddressKind.CarrierGrade or AddressKind.Loopback;
+        && Addresses.Classify(host) is AddressKind.Private or AddressKind.LinkLocal or AddressKind.Shared or AddressKind.Loopback;
 
     static string? Text(XElement parent, string name) {
         string? value = parent.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value?.Trim();

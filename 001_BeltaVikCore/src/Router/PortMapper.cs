@@ -36,7 +36,7 @@ public static class PortMapper
             if (attempt.Done) return attempt;
         }
 
-        if (router.Pcp != Answer.Silence)
+        if (router.Pcp != Answer.Silent)
         {
             attempt.Via = MapVia.Pcp;
             (attempt.Mapping, attempt.Error) = await Pcp(router.Gateway, localAddress, external, @internal, ct);

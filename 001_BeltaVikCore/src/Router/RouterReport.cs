@@ -16,7 +16,7 @@ public class RouterReport
     public string? UpnpControl { get; set; }
     public string? UpnpService { get; set; }
 
-    public bool AnyAnswer => Upnp != Answer.Silence || NatPmp != Answer.Silence || Pcp != Answer.Silence;
+    public bool AnyAnswer => Upnp != Answer.Silent || NatPmp != Answer.Silent || Pcp != Answer.Silent;
     public bool AnyMapping => Upnp == Answer.Answered || NatPmp == Answer.Answered || Pcp == Answer.Answered;
 
     public string? Label => string.IsNullOrWhiteSpace(Model) ? string.IsNullOrWhiteSpace(Name) ? Make : Name : Model;

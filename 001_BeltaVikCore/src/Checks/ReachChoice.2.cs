@@ -1,8 +1,0 @@
-namespace BeltaVik.Core.Checks;
-
-public enum ReachChoice
-{
-    OpenPorts,
-    AsIs,
-    Skip,
-}

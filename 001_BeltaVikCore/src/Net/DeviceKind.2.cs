@@ -1,3 +1,0 @@
-namespace BeltaVik.Core.Net;
-
-public enum DeviceKind { Computer, Phone }

@@ -1,9 +1,0 @@
-namespace BeltaVik.Core.Net;
-
-public enum LinkKind
-{
-    Unknown,
-    Wifi,
-    Cable,
-    Mobile,
-}

@@ -1,9 +1,0 @@
-namespace BeltaVik.Core.Net;
-
-public enum NatBehaviour
-{
-    Unknown,
-    None,
-    Easy,
-    Hard,
-}

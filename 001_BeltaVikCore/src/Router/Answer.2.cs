@@ -1,8 +1,0 @@
-namespace BeltaVik.Core.Router;
-
-public enum Answer
-{
-    Silent,
-    Answered,
-    Refused,
-}

@@ -1,9 +1,0 @@
-namespace BeltaVik.Core.Router;
-
-public enum MapVia
-{
-    None,
-    Upnp,
-    NatPmp,
-    Pcp,
-}
