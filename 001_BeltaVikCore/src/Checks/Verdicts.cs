@@ -548,7 +548,7 @@ public static class Verdicts
         // The way back is taken from the IPv4 result when there is one, otherwise from IPv6. Each
         // hop shows its name, else its address, else "*".
         var route = reach.V4?.Route ?? reach.V6?.Route ?? [];
-        if (route.Count > 0) finding.With("FactRouteBack", string.Join(" → ", route.Select(h => h.Name ?? h.Address ?? "*")));
+        if (route.Count > 0) finding.With("FactRouteBack", string.Join(" → ", route.Select(h => h.Name is { Length: > 0 } name ? name : h.Address is { Length: > 0 } address ? address : "*")));
         // Something answered the probe on a web port without the tool having asked for any mapping: the line
         // has its own interception.
         if (reach.V4?.Ports.Any(p => p.Outcome == ProbeOutcome.OpenNotYou && p.Port is 80 or 443) == true && anyMapping is false)
