@@ -87,7 +87,9 @@ public class NetworkTests : IDisposable
         Assert.All(report.V4.Ports, p => Assert.Equal(ProbeOutcome.Reached, p.Outcome));
         Assert.Equal(ProbeOutcome.Reached, Assert.Single(report.V6!.Ports).Outcome);
         Assert.True(report.Hairpin);
-        // Every mapping was removed from the router and forgotten again.
+        // Every mapping was removed from the router (a listener on the same port is no longer reached) and forgotten.
+        using var listener = new TcpListener(IPAddress.Any, report.ListenPort);
+        listener.Start();
         Assert.False(await Opens(report.ListenPort));
         Assert.False(File.Exists(Path.Combine(folder, "mappings.json")));
     }
