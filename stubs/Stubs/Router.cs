@@ -56,7 +56,7 @@ public static class Router
         ssdp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"), lan);
         var control = new UdpClient(new IPEndPoint(lan, 5351));
 
-        var builder = WebApplication.CreateBuilder();
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(upnp, DescriptionPort));
         var app = builder.Build();
