@@ -10,7 +10,7 @@ namespace BeltaVik.App.Services;
 /// </summary>
 public static class AppSettings
 {
-    private static readonly string Folder =
+    public static readonly string Folder =
         Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "BeltaVik");
 

@@ -28,7 +28,7 @@ public static class ErrorLog
     public static void Write(Exception? error)
     {
         if (error is null) return;
-        var line = $"{DateTimeOffset.UtcNow:O} “beltavik?” 0.14.1{Environment.NewLine}{error}"
+        var line = $"{DateTimeOffset.UtcNow:O} “beltavik?” {AppVersion.Number}{Environment.NewLine}{error}"
             + $"{Environment.NewLine}{Environment.NewLine}";
         lock (Gate)
             try

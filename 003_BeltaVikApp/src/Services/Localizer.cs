@@ -52,7 +52,7 @@ public sealed class Localizer : INotifyPropertyChanged
             current = english.Keys.Union(shown.Keys).ToDictionary(
                 k => k,
                 k => (shown.GetValueOrDefault(k) ?? english[k])
-                    .Replace(Name, "\u2066me-web?\u2069", StringComparison.Ordinal));
+                    .Replace(Name, "\u2066" + Name + "\u2069", StringComparison.Ordinal));
         }
 
         Culture = CultureFor(Language.Code);

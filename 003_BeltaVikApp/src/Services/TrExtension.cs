@@ -22,6 +22,9 @@ public sealed class TrExtension : MarkupExtension
             Mode = BindingMode.OneWay,
             Source = Localizer.Instance,
         };
-        return binding.ProvideValue(serviceProvider);
+        // Called from code there is no provider, and a plain binding to the indexer needs none.
+        return serviceProvider is null
+            ? new Binding(binding.Path, BindingMode.OneWay) { Source = Localizer.Instance }
+            : binding.ProvideValue(serviceProvider);
     }
 }

@@ -25,18 +25,18 @@ public partial class CardViewModel(CheckId id, System.Action<string> open) : Obs
     public Geometry? Icon => Avalonia.Application.Current?.FindResource(
         Id switch
         {
-            CheckId.InternetPing => "IconGlobe",
-            CheckId.DnsLookup => "IconNetwork",
-            CheckId.PublicIp => "IconMapPin",
-            CheckId.NatType => "IconBuilding2",
-            CheckId.Gateway => "IconRouter",
-            CheckId.RouterType => "IconLayers",
-            CheckId.WanIp => "IconRadioTower",
-            CheckId.MappedAddress => "IconShieldCheck",
-            CheckId.SmtpPort => "IconMail",
-            CheckId.TraceRoute => "IconRoute",
-            CheckId.SpeedTest => "IconGauge",
-            CheckId.Stability => "IconCpu",
+            CheckId.Online => "IconGlobe",
+            CheckId.Connection => "IconNetwork",
+            CheckId.Addresses => "IconMapPin",
+            CheckId.Provider => "IconBuilding2",
+            CheckId.Router => "IconRouter",
+            CheckId.Nat => "IconLayers",
+            CheckId.Behaviour => "IconRadioTower",
+            CheckId.Reach => "IconShieldCheck",
+            CheckId.Mail => "IconMail",
+            CheckId.Dns => "IconRoute",
+            CheckId.Speed => "IconGauge",
+            CheckId.Device => "IconCpu",
             _ => "IconHistory",
         }) as Geometry;
 
@@ -69,9 +69,9 @@ public partial class CardViewModel(CheckId id, System.Action<string> open) : Obs
     /// <summary>The spinner shows while the check is still running; the settled verdict once it isn't.</summary>
     public bool ShowRunning => Outcome == Outcome.Running;
     public bool ShowSettled => !ShowRunning;
-    public bool IsGood => Outcome == Outcome.Pass;
-    public bool IsCaution => Outcome == Outcome.Warn;
-    public bool IsBad => Outcome == Outcome.Fail;
+    public bool IsGood => Outcome == Outcome.Good;
+    public bool IsCaution => Outcome == Outcome.Caution;
+    public bool IsBad => Outcome == Outcome.Bad;
     public bool IsUnknown => Outcome == Outcome.Unknown;
     public bool IsInfo => Outcome == Outcome.Info;
 

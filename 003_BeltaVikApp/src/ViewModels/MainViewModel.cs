@@ -14,6 +14,7 @@ using BeltaVik.Core.Checks;
 using BeltaVik.Core.History;
 using BeltaVik.Core.Knowledge;
 using BeltaVik.Core.Net;
+using BeltaVik.Core.Router;
 using BeltaVik.Shared;
 
 namespace BeltaVik.App.ViewModels;
@@ -22,7 +23,7 @@ public partial class MainViewModel : ObservableObject
 {
     public const string CorrectionsUrl = "https://git.example/project/BeltaVik/issues";
     public const string SourceUrl = "https://git.example/project/BeltaVik";
-    private static readonly CheckId[] CardOrder;
+    private static readonly CheckId[] CardOrder = Enum.GetValues<CheckId>();
 
     private readonly ServerProbe server;
     private readonly CheckRunner runner;
@@ -79,6 +80,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool isSending;
     [ObservableProperty] private bool linkCopied;
     [ObservableProperty] private bool leaving;
+    [ObservableProperty] private bool qrShown;
     private bool storySeen = AppSettings.Read().StorySeen;
 
     public bool StorySeen => storySeen;
@@ -174,7 +176,7 @@ public partial class MainViewModel : ObservableObject
         var cloud = await server.Online(ct);
         Status = cloud.State switch
         {
-            OnlineState.Reachable or OnlineState.Unchecked => Reachability.Online,
+            OnlineState.Online or OnlineState.Rewritten => Reachability.Online,
             OnlineState.Captive => Reachability.Captive,
             _ => Reachability.Offline
         };
@@ -218,9 +220,10 @@ public partial class MainViewModel : ObservableObject
             var settings = AppSettings.Read();
             settings.StorySeen = true;
             AppSettings.Write(settings);
+            OnPropertyChanged(nameof(StorySeen));
         }
         foreach (var card in Cards)
-            card.Finding = card.Id == CheckId.ReachOutside ? null : Finding.Running(card.Id);
+            card.Finding = card.Id == CheckId.Reach ? null : Finding.Running(card.Id);
         Uses.Clear();
         foreach (var group in Enum.GetValues<UseId>())
             Uses.Add(new UseViewModel(group, null));
@@ -254,7 +257,7 @@ public partial class MainViewModel : ObservableObject
     private void ReachSkip()
     {
         AskReach = false;
-        SettleReach(new ReachReport { Choice = ReachChoice.Skipped });
+        SettleReach(new ReachReport { Choice = ReachChoice.Skip });
     }
 
     private async Task RunReach(ReachChoice choice, CancellationToken ct)
@@ -262,7 +265,7 @@ public partial class MainViewModel : ObservableObject
         if (lastRun == null) return;
         AskReach = false;
         IsReaching = true;
-        Cards.First(c => c.Id == CheckId.ReachOutside).Finding = Finding.Running(CheckId.ReachOutside);
+        Cards.First(c => c.Id == CheckId.Reach).Finding = Finding.Running(CheckId.Reach);
         try
         {
             SettleReach(await reach.Run(lastRun, choice, ct));
@@ -278,9 +281,9 @@ public partial class MainViewModel : ObservableObject
         if (lastRun == null) return;
         lastRun.Reach = report;
         var finding = Verdicts.Reach(report, lastRun);
-        lastRun.Findings.RemoveAll(f => f.Id == CheckId.ReachOutside);
+        lastRun.Findings.RemoveAll(f => f.Id == CheckId.Reach);
         lastRun.Findings.Add(finding);
-        Cards.First(c => c.Id == CheckId.ReachOutside).Finding = finding;
+        Cards.First(c => c.Id == CheckId.Reach).Finding = finding;
         lastRun.Uses = Core.Checks.Uses.Decide(lastRun);
         ShowUses(lastRun);
         PlaceHops(lastRun);
@@ -313,7 +316,8 @@ public partial class MainViewModel : ObservableObject
         IsSending = true;
         try
         {
-            var (shared, refusal) = await server.Share(SharePreview, ct);
+            var result = await server.Share(SharePreview, ct);
+            var (shared, refusal) = (result.Data, result.Refusal);
             if (shared == null)
             {
                 ShareResult = Localizer.Instance[refusal?.Reason == "too-many"
@@ -378,7 +382,7 @@ public partial class MainViewModel : ObservableObject
         HasResults = true;
         instant = true;
         foreach (var card in Cards)
-            card.Finding = card.Id == CheckId.ReachOutside ? null : Finding.Running(card.Id);
+            card.Finding = card.Id == CheckId.Reach ? null : Finding.Running(card.Id);
         ResetPath(run.Device);
         foreach (var finding in run.Findings.OrderBy(f => f.Id))
             Apply(finding, run);
@@ -391,6 +395,14 @@ public partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void ToggleContacts() => ShowContacts = !ShowContacts;
+
+    /// <summary>Shows the codes that lead a phone to the downloads.</summary>
+    [RelayCommand]
+    private Task ShowQr()
+    {
+        QrShown = true;
+        return Task.CompletedTask;
+    }
 
     [RelayCommand]
     private void ClearHistory()
@@ -433,14 +445,14 @@ public partial class MainViewModel : ObservableObject
                 Status = finding.Outcome switch
                 {
                     Outcome.Good => Reachability.Online,
-                    Outcome.Minor when run.Online?.State == OnlineState.Captive => Reachability.Captive,
-                    Outcome.Minor => Reachability.Online,
+                    Outcome.Caution when run.Online?.State == OnlineState.Captive => Reachability.Captive,
+                    Outcome.Caution => Reachability.Online,
                     _ => Reachability.Offline
                 };
                 NoteVersion(run.Online?.Server);
                 Settle(NodeRole.Internet, finding.Outcome == Outcome.Good ? Outcome.Good : finding.Outcome);
                 break;
-            case CheckId.NetworkType:
+            case CheckId.Connection:
                 DescribeDevice(run);
                 var active = run.Local?.Active;
                 var kind = active?.Kind ?? LinkKind.Unknown;
@@ -450,13 +462,13 @@ public partial class MainViewModel : ObservableObject
                     device.LinkKey = kind switch
                     {
                         LinkKind.Wifi => "LinkWifi",
-                        LinkKind.Ethernet => "LinkCable",
-                        LinkKind.Cellular => "LinkMobile",
+                        LinkKind.Cable => "LinkCable",
+                        LinkKind.Mobile => "LinkMobile",
                         _ => "LinkOther"
                     };
                     device.LinkSpeed = active?.SpeedMbps ?? 0;
                 }
-                if (Node(NodeRole.Router) is { } hop && kind == LinkKind.Cellular)
+                if (Node(NodeRole.Router) is { } hop && kind == LinkKind.Mobile)
                 {
                     hop.Art = "Tower";
                     hop.TitleKey = "PathMobileNetwork";
@@ -473,34 +485,34 @@ public partial class MainViewModel : ObservableObject
             case CheckId.Device:
                 DescribeDevice(run);
                 break;
-            case CheckId.NearestFixer:
+            case CheckId.Router:
                 if (Node(NodeRole.Router) is { } router && run.Router != null)
                 {
                     if (run.Router.Label != null) router.TitleText = run.Router.Label;
                     var gateway = run.Router.Gateway ?? run.Local?.GatewayV4;
                     var wan = run.Router.WanAddress;
                     var services = new[] { (run.Router.Upnp, "UPnP"), (run.Router.NatPmp, "NAT-PMP"),
-                        (run.Router.Pcp, "PCP") }.Where(p => p.Item1 != Answer.No).Select(p => p.Item2);
+                        (run.Router.Pcp, "PCP") }.Where(p => p.Item1 != Answer.Silent).Select(p => p.Item2);
                     router.Details = Lines(gateway != null && wan != null && gateway != wan
                             ? $"{Address(gateway)} ↔ {Address(wan)}" : Address(gateway ?? wan),
                         string.Join(" · ", services));
                 }
                 Settle(NodeRole.Router, finding.Outcome == Outcome.Unknown ? Outcome.Good : finding.Outcome);
                 break;
-            case CheckId.NatVerdict:
+            case CheckId.Nat:
                 PathNodeViewModel? extra = run.Nat switch
                 {
                     NatKind.DoubleNat => new PathNodeViewModel(NodeRole.Extra, "Router", "PathAnotherRouter")
                         { State = Outcome.Running },
-                    NatKind.CarrierNat => new PathNodeViewModel(NodeRole.Extra, "Shared", "PathSharedGateway")
+                    NatKind.Shared => new PathNodeViewModel(NodeRole.Extra, "Shared", "PathSharedGateway")
                         { State = Outcome.Running },
-                    NatKind.SymmetricNat => new PathNodeViewModel(NodeRole.Extra, "Shared", "PathTranslation")
+                    NatKind.Translated => new PathNodeViewModel(NodeRole.Extra, "Shared", "PathTranslation")
                         { State = Outcome.Running },
                     _ => null
                 };
                 if (extra != null)
                 {
-                    extra.Details = Lines(Address(run.Nat == NatKind.CarrierNat
+                    extra.Details = Lines(Address(run.Nat == NatKind.Shared
                         ? run.PublicV4 : run.Router?.WanAddress));
                     var index = Path.IndexOf(Node(NodeRole.Provider));
                     Path.Insert(index < 0 ? Path.Count : index, extra);
@@ -509,7 +521,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 PlaceHops(run);
                 break;
-            case CheckId.Network:
+            case CheckId.Provider:
                 if (Node(NodeRole.Provider) is { } provider && (run.NetworkV4 ?? run.NetworkV6) is { } as4)
                 {
                     provider.TitleText = run.Provider?.Name ?? as4.Name;
@@ -519,16 +531,16 @@ public partial class MainViewModel : ObservableObject
                 }
                 Settle(NodeRole.Provider, finding.Outcome == Outcome.Unknown ? Outcome.Good : finding.Outcome);
                 break;
-            case CheckId.Mapping:
+            case CheckId.Behaviour:
                 if (Node(NodeRole.Extra) is { } otherRouter
-                    && run.Nat == NatKind.CarrierNat && run.PublicV4 != null
-                    && run.Stun?.Ports?.Pattern is PortPattern.APreserving or PortPattern.SteadyStride)
+                    && run.Nat == NatKind.Shared && run.PublicV4 != null
+                    && run.Stun?.Ports?.Pattern is PortPattern.Kept or PortPattern.InOrder)
                     otherRouter.Details = Lines(Address($"{run.PublicV4}:{run.Stun!.Ports!.Low}–{run.Stun!.Ports.High}"));
                 if (run.Stun?.Ports?.LifetimeDone == true && ReferenceEquals(run, lastRun)
                     && !IsChecking && !sent)
                     OfferShare = true;
                 break;
-            case CheckId.PublicAddress:
+            case CheckId.Addresses:
                 if (Node(NodeRole.Internet) is { } globe)
                     globe.Details = Lines(Address(run.PublicV4), Address(run.PublicV6));
                 break;
@@ -548,7 +560,7 @@ public partial class MainViewModel : ObservableObject
         var wan = new List<string>();
         foreach (var hop in run.Hops.Where(h => h.Distance > 1 && !h.IsDestination))
         {
-            var public4 = hop.Address != null && hop.Kind == AddressKind.Global;
+            var public4 = hop.Address != null && hop.Kind == AddressKind.Public;
             var list = public4 || wan.Count > 0 ? wan : lan;
             var text = hop.Address == null ? "…" : Address(hop.Address);
             if (public4 && knowledge.Asn?.Find(Addresses.Parse(hop.Address!)) is { } as4)
@@ -587,10 +599,10 @@ public partial class MainViewModel : ObservableObject
 
     private static NodeRole Home(CheckId id, bool extra) => id switch
     {
-        CheckId.Device or CheckId.NetworkType => NodeRole.Device,
-        CheckId.NatVerdict when extra => NodeRole.Extra,
-        CheckId.NatVerdict or CheckId.NearestFixer or CheckId.Mapping => NodeRole.Router,
-        CheckId.Network or CheckId.Ipv6 or CheckId.DnsV4 or CheckId.DnsV6
+        CheckId.Device or CheckId.Connection => NodeRole.Device,
+        CheckId.Nat when extra => NodeRole.Extra,
+        CheckId.Nat or CheckId.Router or CheckId.Behaviour => NodeRole.Router,
+        CheckId.Provider or CheckId.Mail or CheckId.Dns or CheckId.Speed
             => NodeRole.Provider,
         _ => NodeRole.Internet
     };

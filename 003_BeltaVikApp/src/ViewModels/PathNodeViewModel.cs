@@ -102,15 +102,15 @@ public partial class PathNodeViewModel : ObservableObject
      System.Diagnostics.CodeAnalysis.SuppressMessage("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "MVVMTK0045:Use 'ObservablePropertyAttribute' on partial properties", Justification = "Avalonia XAML in this project uses observable source-generated properties.")]
     private Outcome _state;
 
-    public bool IsLit => State is not Outcome.Pending and not Outcome.Running;
+    public bool IsLit => State is not Outcome.Waiting and not Outcome.Running;
 
     public bool IsRunning => State == Outcome.Running;
 
-    public bool IsGood => State is Outcome.Passed or Outcome.PartialPass;
+    public bool IsGood => State is Outcome.Good or Outcome.Info;
 
-    public bool IsCaution => State == Outcome.Warning;
+    public bool IsCaution => State == Outcome.Caution;
 
-    public bool IsBad => State == Outcome.Failed;
+    public bool IsBad => State == Outcome.Bad;
 
     public bool IsUnknown => State == Outcome.Unknown;
 

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BeltaVik.App.Services;
 using BeltaVik.Core.History;
+using BeltaVik.Shared;
 
 namespace BeltaVik.App.ViewModels;
 
@@ -24,6 +25,9 @@ public partial class SubmissionViewModel : ObservableObject
     public string Id => Submission_.Id;
 
     public string Token => Submission_.Token;
+
+    /// <summary>Where the shared result lives on the server.</summary>
+    public string Link => Endpoints.Base + Endpoints.Share.DELETE_M_One(Submission_.Id);
 
     public string AutomationId => "submission-delete-" + Submission_.Id;
 

@@ -23,7 +23,7 @@ public partial class UseViewModel : ObservableObject
 
     public string AutomationId => "use-" + Id_.ToString().ToLowerInvariant();
 
-    public Geometry? Icon => Application.Current?.FindResource(Id_ switch { UseId.Web => "IconGlobe", UseId.Homepage => "IconHouse", UseId.Pictures => "IconImages", UseId.Games => "IconGamepad2", UseId.FeedReader => "IconRss", _ => "IconMail" }) as Geometry;
+    public Geometry? Icon => Application.Current?.FindResource(Id_ switch { UseId.Website => "IconGlobe", UseId.RemoteAccess => "IconHouse", UseId.Files => "IconImages", UseId.GameServer => "IconGamepad2", UseId.Fediverse => "IconRss", _ => "IconMail" }) as Geometry;
 
     public string Title => Localizer.Instance["Use" + Id_];
 
@@ -39,13 +39,13 @@ public partial class UseViewModel : ObservableObject
 
     public bool ShowAdvice => Use_?.Advice is not null;
 
-    public bool IsGood => Use_?.Verdict == UseVerdict.Works;
+    public bool IsGood => Use_?.Verdict == UseVerdict.Possible;
 
-    public bool IsCaution => Use_?.Verdict == UseVerdict.Limited;
+    public bool IsCaution => Use_?.Verdict == UseVerdict.Workaround;
 
-    public bool IsBad => Use_?.Verdict == UseVerdict.Blocked;
+    public bool IsBad => Use_?.Verdict == UseVerdict.NotPossible;
 
-    public bool IsUnknown => Use_?.Verdict == UseVerdict.Indeterminate;
+    public bool IsUnknown => Use_?.Verdict == UseVerdict.CannotTell;
 
     public void Refresh() => OnPropertyChanged(string.Empty);
 }

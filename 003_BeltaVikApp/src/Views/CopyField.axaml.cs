@@ -27,7 +27,7 @@ public partial class CopyField : UserControl
 
 	private async void OnCopy(object? sender, RoutedEventArgs e)
 	{
-		var clipboard = GetTopLevel(this)?.Clipboard;
+		var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
 		if (clipboard is null || string.IsNullOrEmpty(Text))
 		{
 			return;

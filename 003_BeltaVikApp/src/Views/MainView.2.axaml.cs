@@ -3,11 +3,13 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using BeltaVik.App.ViewModels;
 
 namespace BeltaVik.App.Views;
 
@@ -18,22 +20,19 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        Resources["CardTemplate"] = new FuncDataTemplate<CardViewModel>((_, _) => (Control)XamlClosure_5.Build_2(null!));
+        // The named lists, found by name: this InitializeComponent only loads the markup.
+        this.Get<ItemsControl>("PathList").ItemTemplate = new FuncDataTemplate<PathNodeViewModel>((_, _) => BuildHopSection());
+        this.Get<ItemsControl>("GroupList").ItemTemplate = new FuncDataTemplate<PathNodeViewModel>((_, _) => BuildGroup());
+        var uses = this.Get<ItemsControl>("UseList");
+        uses.ItemsPanel = new FuncTemplate<Panel?>(BuildCardsPanel);
+        uses.ItemTemplate = new FuncDataTemplate<UseViewModel>((_, _) => BuildCheckCard());
+        this.Get<ItemsControl>("SharedList").ItemTemplate = new FuncDataTemplate<SubmissionViewModel>((_, _) => BuildSubmission());
     }
 
     [RequiresUnreferencedCode("Avalonia XAML loading uses reflection for control instantiation")]
     [RequiresDynamicCode("Avalonia XAML loading may require runtime code generation")]
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
-    private async void CopyDeviceIdButton_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not BeltaVik.ViewModels.MainViewModel vm) return;
-        if (string.IsNullOrWhiteSpace(vm.DeviceId)) return;
-
-        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-        if (clipboard is null) return;
-
-        await clipboard.SetTextAsync(vm.DeviceId);
-    }
 
     // Row template for a single labelled fact.
     private static Control BuildFactRow()
@@ -62,38 +61,38 @@ public partial class MainView : UserControl
         valuePanel.Children.Add(value);
         value.Classes.Add("factValue");
         value.Bind(TextBlock.TextProperty, new Binding("Value"));
-        value.Bind(Visual.IsVisibleProperty, new Binding("ShowsPlainValue"));
+        value.Bind(Visual.IsVisibleProperty, new Binding("ShowValue"));
 
         var copyField = new CopyField();
         valuePanel.Children.Add(copyField);
-        copyField.Bind(CopyField.TextProperty, new Binding("CopyValue"));
-        copyField.Bind(CopyField.CopyIdProperty, new Binding("CopyId"));
-        copyField.Bind(Visual.IsVisibleProperty, new Binding("ShowsCopyField"));
+        copyField.Bind(CopyField.TextProperty, new Binding("CopyText"));
+        copyField.Bind(CopyField.CopyIdProperty, new Binding("CopyAutomationId"));
+        copyField.Bind(Visual.IsVisibleProperty, new Binding("ShowCopy"));
 
         var actionButton = new Button();
         valuePanel.Children.Add(actionButton);
         actionButton.Classes.Add("link");
-        actionButton.Bind(Visual.IsVisibleProperty, new Binding("ShowsActionButton"));
+        actionButton.Bind(Visual.IsVisibleProperty, new Binding("ShowSource"));
         actionButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
-        actionButton.Bind(Button.CommandProperty, new Binding("Command"));
+        actionButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         var actionText = new TextBlock();
         actionButton.Content = actionText;
-        actionText.Bind(TextBlock.TextProperty, new Binding("ActionText"));
+        actionText.Bind(TextBlock.TextProperty, new Binding("Source"));
         actionText.TextWrapping = TextWrapping.Wrap;
 
         var note = new TextBlock();
         valuePanel.Children.Add(note);
         note.Classes.Add("small");
-        note.Bind(TextBlock.TextProperty, new Binding("ActionText"));
-        note.Bind(Visual.IsVisibleProperty, new Binding("ShowsActionNote"));
+        note.Bind(TextBlock.TextProperty, new Binding("Source"));
+        note.Bind(Visual.IsVisibleProperty, new Binding("ShowNote"));
         note.Margin = new Thickness(0, 2, 0, 2);
 
         var valueLink = new Button();
         valuePanel.Children.Add(valueLink);
         valueLink.Classes.Add("link");
-        valueLink.Bind(Visual.IsVisibleProperty, new Binding("ShowsValueLink"));
+        valueLink.Bind(Visual.IsVisibleProperty, new Binding("ShowPlainLink"));
         valueLink.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
-        valueLink.Bind(Button.CommandProperty, new Binding("Command"));
+        valueLink.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         var valueLinkText = new TextBlock();
         valueLink.Content = valueLinkText;
         valueLinkText.Bind(TextBlock.TextProperty, new Binding("Value"));

@@ -22,13 +22,6 @@ public partial class MainView : UserControl
         await vm.ShowQrCommand.ExecuteAsync(null);
     }
 
-    private async void OnHop(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm) return;
-        e.Handled = true;
-        await vm.ShowHopPanelCommand.ExecuteAsync(null);
-    }
-
     private Control BuildHopSection()
     {
         var root = new StackPanel();
@@ -38,11 +31,11 @@ public partial class MainView : UserControl
             MinHeight = 62,
             Margin = new Thickness(45, 0, 45, 0)
         };
-        linkRow.Bind(Visual.IsVisibleProperty, new Binding("IsLinkVisible"));
-        linkRow.Children.Add(CreateWire("WireToEnd", "IsHopAtStart", "wire", true));
-        linkRow.Children.Add(CreateWire("WireToStart", "IsHopAtEnd", "wire", true));
-        linkRow.Children.Add(CreateWire("WireToEnd", "IsHopAtStart", "packets", false));
-        linkRow.Children.Add(CreateWire("WireToStart", "IsHopAtEnd", "packets", false));
+        linkRow.Bind(Visual.IsVisibleProperty, new Binding("ShowConnector"));
+        linkRow.Children.Add(CreateWire("WireToEnd", "WireToEnd", "wire", true));
+        linkRow.Children.Add(CreateWire("WireToStart", "WireToStart", "wire", true));
+        linkRow.Children.Add(CreateWire("WireToEnd", "WireToEnd", "packets", false));
+        linkRow.Children.Add(CreateWire("WireToStart", "WireToStart", "packets", false));
 
         var labels = new StackPanel
         {
@@ -54,7 +47,7 @@ public partial class MainView : UserControl
 
         var linkTag = new Border();
         linkTag.Classes.Add("linkTag");
-        linkTag.Bind(Visual.IsVisibleProperty, new Binding("HasLinkLabel"));
+        linkTag.Bind(Visual.IsVisibleProperty, new Binding("ShowLink"));
 
         var linkTagContent = new StackPanel
         {
@@ -77,11 +70,11 @@ public partial class MainView : UserControl
 
         var badges = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildLinkBadgePanel),
-            ItemTemplate = new FuncDataTemplate<string>((badge, _) => BuildLinkBadge(badge))
+            ItemsPanel = new FuncTemplate<Panel?>(BuildRouteHopsStackPanel),
+            ItemTemplate = new FuncDataTemplate<string>((badge, _) => BuildRouteHopTag())
         };
-        badges.Bind(ItemsControl.ItemsSourceProperty, new Binding("LinkBadges"));
-        badges.Bind(Visual.IsVisibleProperty, new Binding("HasLinkBadges"));
+        badges.Bind(ItemsControl.ItemsSourceProperty, new Binding("Hops"));
+        badges.Bind(Visual.IsVisibleProperty, new Binding("ShowHops"));
         labels.Children.Add(badges);
 
         linkRow.Children.Add(labels);
@@ -90,15 +83,14 @@ public partial class MainView : UserControl
         var hopRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
         var hop = new Button();
-        hop.Bind(Grid.ColumnProperty, new Binding("HopColumn"));
+        hop.Bind(Grid.ColumnProperty, new Binding("ArtColumn"));
         hop.Classes.Add("hop");
-        hop.Click += OnHop;
-        hop.Bind(AutomationProperties.AutomationIdProperty, new Binding("HopAutomationId"));
-        hop.Bind(AutomationProperties.NameProperty, new Binding("HopTitle"));
+        hop.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
+        hop.Bind(AutomationProperties.NameProperty, new Binding("Title"));
 
         var node = new Grid { Width = 90, Height = 90 };
         node.Classes.Add("node");
-        node.BindClass("lit", new Binding("IsConnected"), null);
+        node.BindClass("lit", new Binding("IsLit"), null);
 
         var aura = new Ellipse { Margin = new Thickness(-18) };
         aura.Classes.Add("aura");
@@ -133,11 +125,11 @@ public partial class MainView : UserControl
         art.Classes.Add("art");
         art.BindClass("running", new Binding("IsRunning"), null);
         BindStatus(art, true);
-        art.Children.Add(CreateArt("HopArt"));
-        art.Children.Add(CreateArt("HopArtBeat1", "beat", "b1"));
-        art.Children.Add(CreateArt("HopArtBeat2", "beat", "b2"));
-        art.Children.Add(CreateArt("HopArtBeat3", "beat", "b3"));
-        art.Children.Add(CreateArt("HopArtSpin", "beat", "spin"));
+        art.Children.Add(CreateArt("ArtBase"));
+        art.Children.Add(CreateArt("ArtBeat1", "beat", "b1"));
+        art.Children.Add(CreateArt("ArtBeat2", "beat", "b2"));
+        art.Children.Add(CreateArt("ArtBeat3", "beat", "b3"));
+        art.Children.Add(CreateArt("ArtSpin", "beat", "spin"));
         node.Children.Add(new Viewbox { Width = 58, Height = 58, Child = art });
 
         hop.Content = node;
@@ -151,19 +143,19 @@ public partial class MainView : UserControl
         };
         Grid.SetColumn(hopText, 1);
         hopText.Classes.Add("hopText");
-        hopText.BindClass("lit", new Binding("IsConnected"), null);
+        hopText.BindClass("lit", new Binding("IsLit"), null);
 
         var hopTitle = new TextBlock();
         hopTitle.Classes.Add("hopTitle");
-        hopTitle.Bind(TextBlock.TextProperty, new Binding("HopTitle"));
-        hopTitle.Bind(TextBlock.TextAlignmentProperty, new Binding("HopTextAlignment"));
+        hopTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        hopTitle.Bind(TextBlock.TextAlignmentProperty, new Binding("TextSide"));
         hopText.Children.Add(hopTitle);
 
         var hopDetail = new TextBlock();
         hopDetail.Classes.Add("hopDetail");
-        hopDetail.Bind(TextBlock.TextProperty, new Binding("HopDetail"));
-        hopDetail.Bind(TextBlock.TextAlignmentProperty, new Binding("HopTextAlignment"));
-        hopDetail.Bind(Visual.IsVisibleProperty, new Binding("HasHopDetail"));
+        hopDetail.Bind(TextBlock.TextProperty, new Binding("DetailsFormatted"));
+        hopDetail.Bind(TextBlock.TextAlignmentProperty, new Binding("TextSide"));
+        hopDetail.Bind(Visual.IsVisibleProperty, new Binding("ShowDetails"));
         hopText.Children.Add(hopDetail);
 
         hopRow.Children.Add(hopText);
@@ -179,17 +171,17 @@ public partial class MainView : UserControl
         wire.Classes.Add(kind);
         wire.BindClass("flowing", new Binding("IsRunning"), null);
         if (canLight)
-            wire.BindClass("lit", new Binding("IsConnected"), null);
+            wire.BindClass("lit", new Binding("IsLit"), null);
         return wire;
     }
 
     private static void BindStatus(StyledElement element, bool includeUnknown)
     {
-        element.BindClass("good", new Binding("IsStatusGood"), null);
-        element.BindClass("caution", new Binding("IsStatusCaution"), null);
-        element.BindClass("bad", new Binding("IsStatusBad"), null);
+        element.BindClass("good", new Binding("IsGood"), null);
+        element.BindClass("caution", new Binding("IsCaution"), null);
+        element.BindClass("bad", new Binding("IsBad"), null);
         if (includeUnknown)
-            element.BindClass("unknown", new Binding("IsStatusUnknown"), null);
+            element.BindClass("unknown", new Binding("IsUnknown"), null);
     }
 
     private static Path CreateArt(string geometryPath, params string[] classes)

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -11,7 +12,7 @@ namespace BeltaVik.App.Views
         private Control BuildCheckCard()
         {
             var card = new Border();
-            card.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id"));
+            card.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
             card.Classes.Add("card");
             card.Classes.Add("use");
             card.BindClass("pending", new Binding("IsPending"), null);
@@ -51,7 +52,7 @@ namespace BeltaVik.App.Views
 
             var chipText = new TextBlock();
             chip.Child = chipText;
-            chipText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            chipText.Bind(TextBlock.TextProperty, new Binding("VerdictFormatted"));
 
             var placeholders = new StackPanel();
             content.Children.Add(placeholders);
@@ -70,16 +71,16 @@ namespace BeltaVik.App.Views
             var summary = new TextBlock();
             content.Children.Add(summary);
             summary.Classes.Add("summary");
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
-            summary.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("Reason"));
+            summary.Bind(Visual.IsVisibleProperty, new Binding("ShowReason"));
 
             var body = new TextBlock();
             content.Children.Add(body);
             body.Classes.Add("body");
             body.FontSize = 14.0;
             body.Foreground = this.FindResource("TextSoftBrush") as IBrush;
-            body.Bind(TextBlock.TextProperty, new Binding("Detail"));
-            body.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+            body.Bind(TextBlock.TextProperty, new Binding("Advice"));
+            body.Bind(Visual.IsVisibleProperty, new Binding("ShowAdvice"));
 
             var sweep = new Border();
             layout.Children.Add(sweep);

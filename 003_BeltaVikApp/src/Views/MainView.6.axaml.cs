@@ -42,11 +42,11 @@ public partial class MainView : UserControl
         BindStatusClasses(art);
         iconBox.Child = art;
 
-        AddArtPath(art, "Glyph", "art");
-        AddArtPath(art, "BeatGlyph1", "art", "beat", "b1");
-        AddArtPath(art, "BeatGlyph2", "art", "beat", "b2");
-        AddArtPath(art, "BeatGlyph3", "art", "beat", "b3");
-        AddArtPath(art, "SpinGlyph", "art", "beat", "spin");
+        AddArtPath(art, "ArtBase", "art");
+        AddArtPath(art, "ArtBeat1", "art", "beat", "b1");
+        AddArtPath(art, "ArtBeat2", "art", "beat", "b2");
+        AddArtPath(art, "ArtBeat3", "art", "beat", "b3");
+        AddArtPath(art, "ArtSpin", "art", "beat", "spin");
 
         var title = new TextBlock
         {
@@ -69,7 +69,7 @@ public partial class MainView : UserControl
             ItemTemplate = this.FindResource("CardTemplate") as IDataTemplate,
             ItemsPanel = new FuncTemplate<Panel>(BuildCardsPanel)
         };
-        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
+        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cards"));
         root.Children.Add(cards);
 
         return root;

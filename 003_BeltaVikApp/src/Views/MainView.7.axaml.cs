@@ -52,20 +52,20 @@ public partial class MainView : UserControl
 
         var when = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         when.Classes.Add("small");
-        when.Bind(TextBlock.TextProperty, new Binding("When"));
+        when.Bind(TextBlock.TextProperty, new Binding("KeptFormatted"));
         row.Children.Add(when);
 
         var delete = new Button();
         delete.Classes.Add("link");
         Translate(delete, ContentControl.ContentProperty, "SubmissionDelete");
-        delete.Bind(AutomationProperties.AutomationIdProperty, new Binding("DeleteAutomationId"));
+        delete.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         delete.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
         row.Children.Add(delete);
 
         var failed = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         failed.Classes.Add("small");
         Translate(failed, TextBlock.TextProperty, "SubmissionDeleteFailed");
-        failed.Bind(Visual.IsVisibleProperty, new Binding("DeleteFailed"));
+        failed.Bind(Visual.IsVisibleProperty, new Binding("Failed"));
         row.Children.Add(failed);
 
         return root;

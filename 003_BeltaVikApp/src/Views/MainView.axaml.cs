@@ -1,10 +1,12 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Path = Avalonia.Controls.Shapes.Path;
 using BeltaVik.App.Services;
 using BeltaVik.App.ViewModels;
 
@@ -18,12 +20,12 @@ namespace BeltaVik.App.Views
             {
                 var card = new Border();
                 card.Classes.Add("card");
-                card.BindClass("pending", new Binding("PendingCount"), null);
-                card.BindClass("good", new Binding("GoodCount"), null);
-                card.BindClass("caution", new Binding("CautionCount"), null);
-                card.BindClass("bad", new Binding("BadCount"), null);
-                card.BindClass("unknown", new Binding("UnknownCount"), null);
-                card.BindClass("info", new Binding("InfoCount"), null);
+                card.BindClass("pending", new Binding("ShowRunning"), null);
+                card.BindClass("good", new Binding("IsGood"), null);
+                card.BindClass("caution", new Binding("IsCaution"), null);
+                card.BindClass("bad", new Binding("IsBad"), null);
+                card.BindClass("unknown", new Binding("IsUnknown"), null);
+                card.BindClass("info", new Binding("IsInfo"), null);
 
                 var root = new Grid();
                 card.Child = root;
@@ -40,7 +42,7 @@ namespace BeltaVik.App.Views
                 header.Children.Add(icon);
                 Grid.SetColumn(icon, 0);
                 icon.Classes.Add("icon");
-                icon.Bind(Path.DataProperty, new Binding("HeroIcon"));
+                icon.Bind(Path.DataProperty, new Binding("Icon"));
                 icon.VerticalAlignment = VerticalAlignment.Center;
 
                 var title = new TextBlock();
@@ -55,12 +57,12 @@ namespace BeltaVik.App.Views
                 chip.Classes.Add("chip");
                 var tag = new TextBlock();
                 chip.Child = tag;
-                tag.Bind(TextBlock.TextProperty, new Binding("HeroTag"));
+                tag.Bind(TextBlock.TextProperty, new Binding("OutcomeFormatted"));
 
                 var skeletons = new StackPanel();
                 content.Children.Add(skeletons);
                 skeletons.Spacing = 8;
-                skeletons.Bind(Visual.IsVisibleProperty, new Binding("PendingCount"));
+                skeletons.Bind(Visual.IsVisibleProperty, new Binding("ShowRunning"));
 
                 var skeletonLong = new Border();
                 skeletons.Children.Add(skeletonLong);
@@ -74,32 +76,32 @@ namespace BeltaVik.App.Views
                 var summary = new TextBlock();
                 content.Children.Add(summary);
                 summary.Classes.Add("summary");
-                summary.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
-                summary.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+                summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+                summary.Bind(Visual.IsVisibleProperty, new Binding("ShowSettled"));
 
                 var facts = new ItemsControl();
                 content.Children.Add(facts);
                 facts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Facts"));
-                facts.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
-                facts.ItemTemplate = new FuncDataTemplate<FactViewModel>((fact, scope) => (Control)Build_3(sp));
+                facts.Bind(Visual.IsVisibleProperty, new Binding("ShowSettled"));
+                facts.ItemTemplate = new FuncDataTemplate<FactViewModel>((fact, scope) => BuildFactRow());
 
                 var whatBox = new Expander();
                 content.Children.Add(whatBox);
                 whatBox.Classes.Add("explain");
-                whatBox.Header = new TrExtension("WhatIsThis").ProvideValue(sp);
-                whatBox.Bind(Expander.IsExpandedProperty, new Binding("WhatBoxOpen"));
-                whatBox.Bind(AutomationProperties.AutomationIdProperty, new Binding("WhatBoxAutomationId"));
+                Translate(whatBox, Expander.HeaderProperty, "WhatIsThis");
+                whatBox.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded"));
+                whatBox.Bind(AutomationProperties.AutomationIdProperty, new Binding("ExplainAutomationId"));
 
                 var whatText = new TextBlock();
                 whatBox.Content = whatText;
                 whatText.Classes.Add("body");
                 whatText.FontSize = 14;
-                whatText.Bind(TextBlock.TextProperty, new Binding("WhatText"));
+                whatText.Bind(TextBlock.TextProperty, new Binding("Explain"));
 
                 var sweep = new Border();
                 root.Children.Add(sweep);
                 sweep.Classes.Add("sweep");
-                sweep.Bind(Visual.IsVisibleProperty, new Binding("PendingCount"));
+                sweep.Bind(Visual.IsVisibleProperty, new Binding("ShowRunning"));
 
                 return card;
             }
