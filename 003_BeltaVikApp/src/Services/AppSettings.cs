@@ -12,7 +12,8 @@ public static class AppSettings
 {
     public static readonly string Folder =
         Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "BeltaVik");
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData,
+                System.Environment.SpecialFolderOption.Create), "BeltaVik");
 
     private static readonly string FilePath = Path.Combine(Folder, "settings.json");
 
