@@ -2,7 +2,6 @@ using BeltaVik.App.Services;
 using BeltaVik.App.ViewModels;
 using BeltaVik.Core.Checks;
 using BeltaVik.Core.History;
-using System.Net.NetworkInformation;
 using Xunit.Sdk;
 
 namespace BeltaVik.App.Tests;
@@ -14,11 +13,7 @@ namespace BeltaVik.App.Tests;
 [XunitTestCaseDiscoverer("Avalonia.Headless.XUnit.AvaloniaUIFactDiscoverer", "Avalonia.Headless.XUnit")]
 public sealed class StubsAvaloniaFactAttribute : FactAttribute
 {
-    public StubsAvaloniaFactAttribute() => Skip =
-        Environment.GetEnvironmentVariable("BELTAVIK_STUBS") != "1" ? "uses the network: run through stubs/run"
-        : !NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
-            .Any(u => u.Address.ToString() == "192.0.2.10") ? "BELTAVIK_STUBS is set outside stubs/run's bv-client"
-        : null;
+    public StubsAvaloniaFactAttribute() => Skip = BeltaVik.Tests.Stubs.Missing;
 }
 
 /// <summary>A check run, the reach question and sharing, through the view model the App composes,
