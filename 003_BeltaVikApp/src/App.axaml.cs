@@ -32,7 +32,8 @@ public partial class App : Application
             window.Opened += async (_, _) =>
             {
                 await model.StartCommand.ExecuteAsync(null);
-                await model.CleanLeftovers();
+                if (model.Status == Reachability.Online)
+                    await model.CleanLeftovers();
             };
             desktop.MainWindow = window;
         }

@@ -1,7 +1,7 @@
 /*
  * Tests whether this machine can be reached from outside on each public IP family. It asks the
  * server for a ticket per family and starts a local answerer that accepts only those tickets. When
- * the choice is Everything it maps the router's doors to the answerer, then has the server knock
+ * the choice is OpenPorts it maps the router's doors to the answerer, then has the server knock
  * on them. Each successful mapping is recorded in leftovers while it exists and is removed again
  * in a finally block, even after cancellation. Run wraps Attempt so that any failure other than
  * cancellation still yields a report.

@@ -18,7 +18,7 @@ namespace BeltaVik.Core.Router
     using System.Runtime.CompilerServices;
     using System.Text.Json;
     using System.Text.Json.Serialization;
-        using System.Text.Json.Serialization.Metadata;
+    using System.Text.Json.Serialization.Metadata;
 
     /// <summary>
     /// Source-generated JSON serialization context.

@@ -9,7 +9,8 @@ namespace BeltaVik.App.Services;
 public static class ErrorLog
 {
     private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BeltaVik", "errors.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "BeltaVik", "errors.log");
 
     /// <summary>The log is kept small: it is for diagnosis, not a second copy of the app's data.</summary>
     private const long MaxBytes = 262_144;
