@@ -9,20 +9,17 @@ namespace BeltaVik.Tests;
 public class KnowledgeTablesTests
 {
     /// <summary>The App's registry.bin, read from the repository as the App reads its resource.</summary>
-    private sealed class ShippedRegistry : SystemPlatform
+    private static Stream ShippedRegistry()
     {
-        public override Stream OpenRegistry()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "BeltaVik.slnx"))) dir = dir.Parent!;
-            return File.OpenRead(Path.Combine(dir.FullName, "003_BeltaVikApp/src/Resources/registry.bin"));
-        }
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "BeltaVik.slnx"))) dir = dir.Parent!;
+        return File.OpenRead(Path.Combine(dir.FullName, "003_BeltaVikApp/src/Resources/registry.bin"));
     }
 
     [Fact]
     public void ShippedTables_NameTheStandInsProvider()
     {
-        var knowledge = new KnowledgeBase(new ShippedRegistry());
+        var knowledge = new KnowledgeBase(new TestPlatform { Registry = ShippedRegistry() });
         var wan = IPAddress.Parse("198.51.100.1");
         var v4 = knowledge.Asn!.Find(wan)!;
         var v6 = knowledge.Asn.Find(IPAddress.Parse("2001:db8:a::10"))!;

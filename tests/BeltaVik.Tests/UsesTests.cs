@@ -27,8 +27,6 @@ public class UsesTests
     static void Is(UseFinding use, UseVerdict verdict, string reason, string? advice) =>
         Assert.Equal((verdict, reason, advice), (use.Verdict, use.Reason, use.Advice));
 
-    static ViewProbe Probe(ProbeOutcome outcome) => new() { Ports = [new ViewProbePort { Port = 443, Outcome = outcome }] };
-
     [Fact]
     public void HomeRouter_EverythingPossible()
     {
@@ -88,7 +86,7 @@ public class UsesTests
         UseVerdict website, string websiteReason, UseVerdict remote, string remoteReason)
     {
         var run = Run(nat, v6 is null ? null : "2001:db8::99");
-        run.Reach = new ReachReport { Choice = choice, V4 = Probe(v4), V6 = v6 is { } o ? Probe(o) : null,
+        run.Reach = new ReachReport { Choice = choice, V4 = VerdictTests.Probe((443, v4)), V6 = v6 is { } o ? VerdictTests.Probe((443, o)) : null,
             Mappings = mapped ? [new() { ExternalPort = 443, Mapping = new() { ExternalPort = 443 } }] : [] };
         var uses = Uses.Decide(run);
         Assert.Equal((website, websiteReason), (uses[0].Verdict, uses[0].Reason));

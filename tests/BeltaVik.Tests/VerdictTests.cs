@@ -223,7 +223,7 @@ public class VerdictTests
         if (pattern != PortPattern.Unknown) Assert.Equal((mapped.Min(), mapped.Max()), (ports.Low, ports.High));
     }
 
-    static ViewProbe Probe(params (int Port, ProbeOutcome Outcome)[] ports) =>
+    internal static ViewProbe Probe(params (int Port, ProbeOutcome Outcome)[] ports) =>
         new() { Ports = [.. ports.Select(p => new ViewProbePort { Port = p.Port, Outcome = p.Outcome })] };
 
     [Theory]
