@@ -38,17 +38,19 @@ public class KnowledgeTests
     static UInt128 Number(string address) => IPAddress.Parse(address).GetAddressBytes() is { Length: 4 } b
         ? BinaryPrimitives.ReadUInt32BigEndian(b) : BinaryPrimitives.ReadUInt128BigEndian(IPAddress.Parse(address).GetAddressBytes());
 
-    /// <summary>Registry rows from ranges: each range opens its block, and the address after it closes it.</summary>
-    static MemoryStream Registry(IEnumerable<RegistryRange> ranges)
+    /// <summary>Registry rows from ranges: each range opens its block, and the address after it closes it.
+    /// The table starts <paramref name="at"/> bytes into the stream, where the stream is left.</summary>
+    static MemoryStream Registry(IEnumerable<RegistryRange> ranges, int at = 0)
     {
         var output = new MemoryStream();
+        output.Write(new byte[at]);
         using (var writer = new RegistryWriter(output, Built))
             foreach (var r in ranges.OrderBy(r => r.V6).ThenBy(r => r.Start))
             {
                 writer.Add(r.V6, r.Start, new RegistryBlock { Name = r.Name, Country = r.Country, Status = r.Status });
                 writer.Add(r.V6, r.End + 1, null);
             }
-        output.Position = 0;
+        output.Position = at;
         return output;
     }
 
@@ -108,7 +110,7 @@ public class KnowledgeTests
         var registry = Registry([
             new RegistryRange { Start = Number("192.0.2.0"), End = Number("192.0.2.255"), Name = "EXAMPLE-NET", Country = "NL", Status = BlockStatus.Assigned },
             new RegistryRange { V6 = true, Start = Number("2001:db8::"), End = Number("2001:db8:ffff:ffff:ffff:ffff:ffff:ffff"), Name = "EXAMPLE-V6", Status = BlockStatus.Allocated },
-        ]);
+        ], at: 100); // a table inside a larger file is read from where it starts
         var table = new KnowledgeBase(new TestPlatform { Registry = registry }).Registry!;
 
         Assert.Equal((Built, 2), (table.SourceDate, table.Count));

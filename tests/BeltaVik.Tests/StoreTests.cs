@@ -90,6 +90,23 @@ public class StoreTests
     }
 
     [Fact]
+    public void Submissions_AddsFromManyThreadsAreAllKept()
+    {
+        using var folder = new TempFolder();
+        var submissions = new Submissions(folder.Path);
+        using var go = new ManualResetEventSlim();
+        var threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+        {
+            go.Wait();
+            for (var i = 0; i < 50; i++) submissions.Add(new Submission { Id = $"s{t}-{i}", Token = "t" });
+        })).ToList();
+        threads.ForEach(t => t.Start());
+        go.Set();
+        threads.ForEach(t => t.Join());
+        Assert.Equal(200, submissions.Read().Count);
+    }
+
+    [Fact]
     public void Submissions_UnreadableFileCountsAsEmpty()
     {
         using var folder = new TempFolder();

@@ -311,10 +311,24 @@ public class VerdictTests
     }
 
     [Fact]
-    public void Mail_WithoutIpv4_IsUnknown()
+    public void Mail_WithoutIpv4OrReport_IsUnknown()
     {
         var f = Verdicts.Mail(new MailReport(), false);
         Assert.Equal((Outcome.Unknown, "MailNoIpv4"), (f.Outcome, f.Summary));
+        f = Verdicts.Mail(null, true);
+        Assert.Equal((Outcome.Unknown, "MailUnknown", 0), (f.Outcome, f.Summary, f.Facts.Count));
+    }
+
+    [Fact]
+    public void Mail_AResidentialListCountsOnlyWhereItListsTheAddress()
+    {
+        var mail = new MailReport { Port25 = PortState.Open, ReverseName = "mail.example.net", ReverseConfirmed = true,
+            Listings = [new Listing { List = "Home list", Residential = true, State = ListingState.Clean }] };
+        var f = Verdicts.Mail(mail, true);
+        Assert.Equal((Outcome.Good, "MailClean"), (f.Outcome, f.Summary));
+        mail.Listings[0].State = ListingState.Listed;
+        f = Verdicts.Mail(mail, true);
+        Assert.Equal((Outcome.Caution, "MailResidential"), (f.Outcome, f.Summary));
     }
 
     [Theory]
@@ -345,6 +359,13 @@ public class VerdictTests
         Assert.Equal(validates switch { true => "ValueDnssecYes", false => "ValueDnssecNo", null => null }, Get(f, "FactDnssec")?.Key);
         Assert.Equal(hijacks switch { true => "ValueHijacked", false => "ValueAnsweredMissing", null => null }, Get(f, "FactMissingNames")?.Key);
         Assert.Equal("ValueYes", Get(f, "FactIpv6Names")!.Key);
+    }
+
+    [Fact]
+    public void Dns_WithoutReport_IsUnknown()
+    {
+        var f = Verdicts.Dns(null);
+        Assert.Equal((Outcome.Unknown, "DnsUnknown", 0), (f.Outcome, f.Summary, f.Facts.Count));
     }
 
     [Fact]

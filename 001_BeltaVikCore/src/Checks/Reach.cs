@@ -103,8 +103,8 @@ public class Reach
             report.V4 = report.V6 = null!;
             // ??= keeps a ticket refusal that is already there, so "no-listener" fills in only for
             // families that did get a ticket.
-            report.V4Refusal ??= "no-listener";
-            report.V6Refusal ??= "no-listener";
+            report.V4Refusal ??= ticket4.Data == null ? null : "no-listener";
+            report.V6Refusal ??= ticket6.Data == null ? null : "no-listener";
             return report;
         }
 

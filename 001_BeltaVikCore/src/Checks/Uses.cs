@@ -171,10 +171,10 @@ public static class Uses
 			f.Advice = "UseAdviceRelay";
 			return f;
 		}
-		if (m.Listings.Any(l => l.Residential) || m.ReverseLooksDynamic || m.ReverseName == null)
+		if (m.Listings.Any(l => l.State == ListingState.Listed && l.Residential) || m.ReverseLooksDynamic || m.ReverseName == null)
 		{
 			f.Verdict = UseVerdict.Workaround;
-			f.Reason = m.Listings.Any(l => l.Residential) ? "UseReasonResidentialList" : m.ReverseName == null ? "UseReasonNoReverse" : "UseReasonDynamicReverse";
+			f.Reason = m.Listings.Any(l => l.State == ListingState.Listed && l.Residential) ? "UseReasonResidentialList" : m.ReverseName == null ? "UseReasonNoReverse" : "UseReasonDynamicReverse";
 			f.Advice = "UseAdviceRelay";
 			return f;
 		}

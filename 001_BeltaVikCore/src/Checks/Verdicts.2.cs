@@ -530,7 +530,14 @@ public static class Verdicts
             return finding;
         }
 
-        var lists = mail!.Listings.Where(l => l.State == ListingState.Listed && !l.Residential && !l.Wide).ToList();
+        if (mail is null)
+        {
+            finding.Outcome = Outcome.Unknown;
+            finding.Summary = "MailUnknown";
+            return finding;
+        }
+
+        var lists = mail.Listings.Where(l => l.State == ListingState.Listed && !l.Residential && !l.Wide).ToList();
         var residential = mail.Listings.Where(l => l.State == ListingState.Listed && l.Residential).ToList();
         var wide = mail.Listings.Where(l => l.State == ListingState.Listed && l.Wide).ToList();
 
@@ -599,7 +606,10 @@ public static class Verdicts
             _ => (Outcome.Unknown, "DnsUnknown"),
         };
 
-        if (dns!.Resolvers.Count > 0) 
+        if (dns is null)
+            return finding;
+
+        if (dns.Resolvers.Count > 0) 
             finding.With("FactDns", string.Join(", ", dns.Resolvers.Take(3)));
 
         if (dns.Validates is { } v) 
@@ -792,8 +802,11 @@ public static class Verdicts
         if (string.IsNullOrWhiteSpace(make))
             return label;
 
-        if (string.IsNullOrWhiteSpace(label) || label.Contains(make.Split(' ')[0], StringComparison.OrdinalIgnoreCase))
-            return label ?? make;
+        if (string.IsNullOrWhiteSpace(label))
+            return make;
+
+        if (label.Contains(make.Split(' ')[0], StringComparison.OrdinalIgnoreCase))
+            return label;
 
         return make + " " + label;
     }

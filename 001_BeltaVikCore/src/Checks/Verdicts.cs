@@ -570,6 +570,8 @@ public static class Verdicts
             finding.Summary = "MailNoIpv4";
             return finding;
         }
+        // No report at all is the switch's last case below, with nothing to list.
+        if (mail is null) { (finding.Outcome, finding.Summary) = (Outcome.Unknown, "MailUnknown"); return finding; }
         // Listings on residential or wide lists are kept out of `listed`, so only a listing of
         // this address itself makes the verdict `Bad`.
         var listed = mail.Listings.Where(l => l.State == ListingState.Listed && !l.Residential && !l.Wide).ToList();
@@ -581,7 +583,7 @@ public static class Verdicts
         {
             { Port25: PortState.Blocked } => (Outcome.Bad, "MailBlocked"),
             _ when listed.Count > 0 => (Outcome.Bad, "MailListed"),
-            _ when mail.Listings.Any(l => l.Residential) => (Outcome.Caution, "MailResidential"),
+            _ when mail.Listings.Any(l => l.State == ListingState.Listed && l.Residential) => (Outcome.Caution, "MailResidential"),
             { ReverseName: null } => (Outcome.Caution, "MailNoName"),
             { ReverseLooksDynamic: true } => (Outcome.Caution, "MailDynamicName"),
             _ when network.Count > 0 => (Outcome.Caution, "MailNetworkListed"),
@@ -636,6 +638,7 @@ public static class Verdicts
             { Validates: false } => (Outcome.Caution, "DnsNoValidation"),
             _ => (Outcome.Unknown, "DnsUnknown"),
         };
+        if (dns is null) return finding;
         // At most three resolvers are listed. The three flag facts follow only for the flags the
         // report knows.
         if (dns.Resolvers.Count > 0) finding.With("FactDns", string.Join(", ", dns.Resolvers.Take(3)));

@@ -49,27 +49,25 @@ public class HistoryStore
     /// <summary>Append one entry, bound the file, and return the summary those checks feed.</summary>
     public HistorySummary Append(HistoryEntry entry)
     {
+        using var _ = gate.EnterScope(); // Read enters it again on this thread
         var existing = Read();
         existing.Add(entry);
         if (existing.Count > Keep) existing = existing[(existing.Count - Keep)..];
 
-        using (gate.EnterScope())
+        try
         {
-            try
+            Directory.CreateDirectory(folder);
+            var tmp = FilePath + ".tmp";
+            using (var stream = File.Create(tmp))
             {
-                Directory.CreateDirectory(folder);
-                var tmp = FilePath + ".tmp";
-                using (var stream = File.Create(tmp))
-                {
-                    JsonSerializer.Serialize(stream, existing, HistoryJsonContext.Default.ListHistoryEntry);
-                }
-                File.Move(tmp, FilePath, overwrite: true);
+                JsonSerializer.Serialize(stream, existing, HistoryJsonContext.Default.ListHistoryEntry);
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                // No storage, or read-only — the check still ran. The history
-                // is a courtesy, not load-bearing.
-            }
+            File.Move(tmp, FilePath, overwrite: true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // No storage, or read-only — the check still ran. The history
+            // is a courtesy, not load-bearing.
         }
 
         return Summarise(existing, entry.Network);

@@ -37,13 +37,17 @@ public class Submissions
 
     public void Add(Submission submission)
     {
+        using var _ = gate.EnterScope(); // Read and Save enter it again on this thread
         var existing = Read();
         existing.Add(submission);
         Save(existing);
     }
 
-    public void Remove(string id) =>
+    public void Remove(string id)
+    {
+        using var _ = gate.EnterScope();
         Save(Read().Where(s => s.Id != id).ToList());
+    }
 
     void Save(List<Submission> list)
     {

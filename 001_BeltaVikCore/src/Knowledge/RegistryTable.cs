@@ -220,7 +220,7 @@ public sealed class RegistryWriter : IDisposable
     {
         // Until Dispose runs, the header stays zero and Open rejects it for the wrong magic.
         Flush();
-        var directory = output.Position;
+        var directory = output.Position - header; // from the table's start, as Open adds it to its origin
         using (var w = new BinaryWriter(output, Encoding.UTF8, leaveOpen: true))
         {
             foreach (var fam in index)

@@ -153,7 +153,8 @@ public static partial class MailChecks
         CancellationToken ct)
     {
         // Reversed octets are the whole DNSBL protocol: 203.0.113.5 is asked as
-        // 5.113.0.203.<list>, and an answer of any kind is a listing.
+        // 5.113.0.203.<list>, and an answer is a listing, except 127.255.255.x: the list's
+        // refusal to answer this resolver.
         var reversed = string.Join('.', address.GetAddressBytes().Reverse());
         report.Listings = (await Task.WhenAll(Lists.Select(async list =>
         {
@@ -161,13 +162,18 @@ public static partial class MailChecks
             {
                 var answers = await Dns.GetHostAddressesAsync(
                     $"{reversed}.{list.Zone}.", AddressFamily.InterNetwork, ct);
-                return new Listing { List = list.Name, State = answers.Length > 0 ? ListingState.Listed : ListingState.Clean };
+                return new Listing { List = list.Name, State = answers.Length == 0 ? ListingState.Clean
+                    : answers.All(a => a.ToString().StartsWith("127.255.255.", StringComparison.Ordinal)) ? ListingState.CannotTell : ListingState.Listed };
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.HostNotFound)
+            {
+                // NXDOMAIN is an *answer* for a DNSBL ("not listed").
+                return new Listing { List = list.Name, State = ListingState.Clean };
             }
             catch when (!ct.IsCancellationRequested)
             {
-                // NXDOMAIN is an *answer* for a DNSBL ("not listed"), and a timeout is
-                // the resolver being broken, not "listed".
-                return new Listing { List = list.Name, State = ListingState.Clean };
+                // A timeout is the resolver being broken: neither "listed" nor "not listed".
+                return new Listing { List = list.Name, State = ListingState.CannotTell };
             }
         }))).ToList();
     }

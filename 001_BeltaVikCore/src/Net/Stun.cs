@@ -119,7 +119,7 @@ public static class Stun
         report.High = sorted[^1];
         var kept = mapped.Where((p, i) => p == report.Locals[i]).Count();
         var holes = sorted.Zip(sorted.Skip(1), (a, b) => b - a).ToList();
-        report.Pattern = kept * 5 >= mapped.Count                ? PortPattern.Kept
+        report.Pattern = kept * 5 >= mapped.Count * 4            ? PortPattern.Kept
                        : holes.Max() < 50                        ? PortPattern.InOrder
                        : report.High - report.Low < 16384        ? PortPattern.Block
                        :                                           PortPattern.Scattered;

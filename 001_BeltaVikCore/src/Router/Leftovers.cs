@@ -28,7 +28,7 @@ public class Leftovers(string folder)
             all = Read();
         foreach (var mapping in all.Where(m => m.Until > DateTimeOffset.UtcNow.AddMinutes(-1)))
             await PortMapper.Remove(mapping, ct);
-        using (var _ = gate.EnterScope()) Write([]);
+        foreach (var mapping in all) Forget(mapping); // what was remembered meanwhile stays
         return all.Count;
     }
 

@@ -13,7 +13,7 @@ public partial class MainView:UserControl {
     static readonly FuncDataTemplate<CardViewModel> CardTemplate=new((_,_)=>BuildCard());
     public MainView(){
         Loaded+=(_,_)=>ViewModel.LoadCommand.Execute(null);
-        TemplatedControl.TemplateAppliedEvent.AddClassHandler(typeof(Panel),(s,_)=>{if(s is Panel p&&p.Classes.Contains("erail-strip")){p.RemoveHandler(InputElement.WheelChangedEvent,Strip);p.AddHandler(InputElement.WheelChangedEvent,Strip);}});
+        Control.LoadedEvent.AddClassHandler(typeof(Panel),(s,_)=>{if(s is Panel p&&p.Classes.Contains("erail-strip")){p.RemoveHandler(InputElement.WheelChangedEvent,Strip);p.AddHandler(InputElement.WheelChangedEvent,Strip);}});
     }
     private void Strip(object? sender,PointerWheelEventArgs e){var s=(sender as StyledElement)?.FindAncestorOfType<ScrollViewer>();if(s!=null){s.Offset=new(s.Offset.X-e.Delta.Y*120,0);e.Handled=true;}}
     public override void Render(DrawingContext c){
