@@ -29,6 +29,8 @@ public class CheckRunTests
         {
             var model = App.Compose();
             await model.CheckCommand.ExecuteAsync(null);
+            // The last findings reach the cards through the dispatcher, as in the window: let them land.
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             checkedModel = model;
         }
         return checkedModel;
