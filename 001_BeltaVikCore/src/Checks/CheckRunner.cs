@@ -60,7 +60,7 @@ public class CheckRunner
         {
             await connection;
             run.Router = run.Local?.Active?.Kind == LinkKind.Mobile
-                ? new RouterReport { }
+                ? new RouterReport()
                 : await Gateway.Inspect(platform, run.Local?.GatewayV4, ct);
             Emit(Verdicts.Router(run.Router, run.Local));
         });
@@ -167,21 +167,21 @@ public class CheckRunner
             await Task.WhenAll(onlineDone, provider, nat, behaviour, mail, names, device, speed);
             if (run.PublicV4 == null && run.PublicV6 == null)
             {
-                var prefix = Addresses.Parse(run.Router?.WanAddress);
-                var public_ = Addresses.IsPublic(prefix) ? prefix
+                var wan = Addresses.Parse(run.Router?.WanAddress);
+                var publicAddress = Addresses.IsPublic(wan) ? wan
                     : (IPEndPoint.TryParse(run.Stun?.FirstMapped ?? run.Stun?.SecondMapped ?? "", out var mapped)
                         && Addresses.IsPublic(mapped.Address) ? mapped.Address : null);
-                run.NetworkV4 = knowledge.Asn?.Find(public_);
-                run.BlockV4 = knowledge.Registry?.Find(public_);
+                run.NetworkV4 = knowledge.Asn?.Find(publicAddress);
+                run.BlockV4 = knowledge.Registry?.Find(publicAddress);
                 run.Provider = knowledge.ProviderFor(run.NetworkV4?.Number ?? 0);
             }
-            var network = (run.NetworkV4 ?? run.NetworkV6)?.Number ?? 0;
-            var nw = $"{network}/{run.Local?.GatewayV4 ?? run.Local?.Active?.Kind.ToString() ?? "none"}";
+            var asn = (run.NetworkV4 ?? run.NetworkV6)?.Number ?? 0;
+            var network = $"{asn}/{run.Local?.GatewayV4 ?? run.Local?.Active?.Kind.ToString() ?? "none"}";
             run.History = history.Append(new HistoryEntry
             {
-                At = run.StartedAt, Network = nw,
+                At = run.StartedAt, Network = network,
                 PublicV4 = run.PublicV4, PublicV6 = run.PublicV6,
-                Asn = network,
+                Asn = asn,
                 Nat = run.Nat.ToString(),
                 PortLow = run.Stun?.Ports?.Pattern is PortPattern.InOrder or PortPattern.Block ? run.Stun.Ports.Low : 0,
                 PortHigh = run.Stun?.Ports?.Pattern is PortPattern.InOrder or PortPattern.Block ? run.Stun.Ports.High : 0,

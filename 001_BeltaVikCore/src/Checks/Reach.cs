@@ -16,8 +16,6 @@ using BeltaVik.Shared;
 
 namespace BeltaVik.Core.Checks;
 
-using static BeltaVik.Shared.Endpoints.Probe;
-
 /// <summary>
 ///     <para>
 ///         The part with sockets on it: ask the server for a probe ticket per public family, listen with our own
@@ -100,7 +98,7 @@ public class Reach
         }
         catch (InvalidOperationException)
         {
-            report.V4 = report.V6 = null!;
+            report.V4 = report.V6 = null;
             // ??= keeps a ticket refusal that is already there, so "no-listener" fills in only for
             // families that did get a ticket.
             report.V4Refusal ??= ticket4.Data == null ? null : "no-listener";

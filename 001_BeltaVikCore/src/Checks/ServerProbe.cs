@@ -59,14 +59,14 @@ public class ServerProbe
         // Each of the three tasks catches its own errors, so the Result reads below are completed
         // values, and WhenAll can throw only on cancellation.
         await Task.WhenAll(names, info, web);
-        var (portal, where) = web.Result;
+        var (answers, where) = web.Result;
         if (info.Result != null)
         {
             // HTTPS works, but a plain HTTP probe that did not come back as the server itself
-            // marks the connection as Redirected, with the other host when there was a redirect.
-            return new OnlineReport { State = portal == false ? OnlineState.Rewritten : OnlineState.Online, Server = info.Result, Portal = where };
+            // marks the connection as Rewritten, with the other host when there was a redirect.
+            return new OnlineReport { State = answers == false ? OnlineState.Rewritten : OnlineState.Online, Server = info.Result, Portal = where };
         }
-        if (portal == false)
+        if (answers == false)
         {
             // HTTPS fails while plain HTTP is answered by something else: for example, a 302 to
             // another host gives Captive with that host as Portal.
@@ -89,7 +89,7 @@ public class ServerProbe
             var source = v6 ? BaseV6 : BaseV4;
             // Because of the linked token, reaching Patience cancels only this request; the filter
             // then passes and the result is null.
-            return await https.GetFromJsonAsync($"{source}/api/ip", BeltaVikJsonContext.Default.ViewIp, timeout.Token);
+            return await https.GetFromJsonAsync($"{source}{Endpoints.Server.GET_Ip}", BeltaVikJsonContext.Default.ViewIp, timeout.Token);
         }
         catch (Exception) when (!ct.IsCancellationRequested) { return null; }
     }
@@ -100,7 +100,7 @@ public class ServerProbe
     public async Task<WebResult<ViewProbeTicket>> Ticket(bool v6, CancellationToken ct)
     {
         var source = v6 ? BaseV6 : BaseV4;
-        return await Send(HttpMethod.Post, $"{source}/api/probe/ticket", null, BeltaVikJsonContext.Default.ViewProbeTicket, Patience, ct);
+        return await Send(HttpMethod.Post, $"{source}{Endpoints.Probe.POST_Ticket}", null, BeltaVikJsonContext.Default.ViewProbeTicket, Patience, ct);
     }
 
     /// <summary>
@@ -121,7 +121,7 @@ public class ServerProbe
     {
         var content = new StringContent(json, Encoding.UTF8, "application/json");
         // The body is sent exactly as given, since the caller has already serialized it.
-        return await Send(HttpMethod.Post, $"{Base}/api/share", content, BeltaVikJsonContext.Default.ViewShared, Patience, ct);
+        return await Send(HttpMethod.Post, $"{Base}{Endpoints.Share.POST_Create}", content, BeltaVikJsonContext.Default.ViewShared, Patience, ct);
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public class ServerProbe
         {
             // Reached on transport errors, on the patience timeout and on bodies that cannot be
             // read, but never on the caller's cancellation.
-            return result.Invalidate("unreachable", 400, 0);
+            return result.Invalidate("unreachable");
         }
     }
 
@@ -224,7 +224,7 @@ public class ServerProbe
             timeout.CancelAfter(Patience);
             // null for any failure, including a body that is not the expected JSON; Online treats
             // this as "HTTPS did not work".
-            return await https.GetFromJsonAsync($"{Base}/api/info", BeltaVikJsonContext.Default.ViewInfo, timeout.Token);
+            return await https.GetFromJsonAsync($"{Base}{Endpoints.Server.GET_Info}", BeltaVikJsonContext.Default.ViewInfo, timeout.Token);
         }
         catch (Exception) when (!ct.IsCancellationRequested) { return null; }
     }
@@ -234,7 +234,7 @@ public class ServerProbe
     ///     <c>false</c> otherwise — with the redirect's host when it pointed elsewhere — and <c>null</c> when
     ///     nothing answered.
     /// </summary>
-    private async Task<(bool? Portal, string? Where)> Plain(CancellationToken ct)
+    private async Task<(bool? Answers, string? Where)> Plain(CancellationToken ct)
     {
         try
         {

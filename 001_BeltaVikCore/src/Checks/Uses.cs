@@ -38,7 +38,7 @@ public static class Uses
 		// Memory narrows one answer: an address only seen unchanged over several checks counts as stable.
 		var stable = run.History is { Checks: >= 2, Changes: 0 };
 		// A phone does not stay awake, so what it could host it cannot host around the clock.
-		var always = run.Device == DeviceKind.Phone;
+		var phone = run.Device == DeviceKind.Phone;
 		var who = run.Provider?.Name ?? (run.NetworkV4 ?? run.NetworkV6)?.Name ?? "";
 
 		var web = new[]
@@ -50,7 +50,7 @@ public static class Uses
 		};
 
 		// The fediverse rides on the website's answer, but it needs an address that stays put.
-		var address = new UseFinding
+		var fediverse = new UseFinding
 		{
 			Id = UseId.Fediverse,
 			Verdict = web[0].Verdict,
@@ -58,15 +58,15 @@ public static class Uses
 			Advice = web[0].Advice,
 			Args = web[0].Args
 		};
-		if (address.Verdict == UseVerdict.Possible && !stable)
+		if (fediverse.Verdict == UseVerdict.Possible && !stable)
 		{
-			address.Verdict = UseVerdict.Workaround;
-			address.Reason = "UseReasonAddressMayChange";
-			address.Advice = "UseAdviceDynamicName";
+			fediverse.Verdict = UseVerdict.Workaround;
+			fediverse.Reason = "UseReasonAddressMayChange";
+			fediverse.Advice = "UseAdviceDynamicName";
 		}
 
-		List<UseFinding> all = [..web, address, Mail(run, v4)];
-		if (always)
+		List<UseFinding> all = [..web, fediverse, Mail(run, v4)];
+		if (phone)
 		{
 			foreach (var f in all.Where(u => u.Verdict == UseVerdict.Possible
 				&& u.Id is UseId.Website or UseId.Files or UseId.GameServer or UseId.Fediverse or UseId.Mail))
@@ -103,8 +103,8 @@ public static class Uses
 		var measured = run.Reach?.V6;
 		if (measured != null)
 			return measured.Ports.Any(p => p.Outcome == ProbeOutcome.Reached) ? Inbound.Measured : Inbound.Blocked;
-		var address = run.PublicV6 != null && run.Local?.Active?.Addresses.Any(a => Addresses.SameAddress(a, run.PublicV6)) == true;
-		return address ? Inbound.Likely : run.PublicV6 != null ? Inbound.Unknown : Inbound.Blocked;
+		var heldLocally = run.PublicV6 != null && run.Local?.Active?.Addresses.Any(a => Addresses.SameAddress(a, run.PublicV6)) == true;
+		return heldLocally ? Inbound.Likely : run.PublicV6 != null ? Inbound.Unknown : Inbound.Blocked;
 	}
 
 	// One use that needs a way in: IPv4 first, then IPv6 where the use allows it, else a

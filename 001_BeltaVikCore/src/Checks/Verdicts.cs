@@ -49,7 +49,7 @@ public static class Verdicts
             case OnlineState.Captive: finding.Outcome = Outcome.Caution; finding.Summary = "OnlineCaptive"; finding.With("FactRedirectedTo", report.Portal); break;
             case OnlineState.NoNames:
                 // A connection with no name service can reach by IP, which nothing an ordinary visit uses can.
-                finding.Outcome = local.Active is null ? Outcome.Bad : Outcome.Bad;
+                finding.Outcome = Outcome.Bad;
                 // The summary separates "no active link at all" from "a link that cannot resolve
                 // names". This lets the same `Bad` outcome be read differently.
                 finding.Summary = local.Active is null ? "OnlineNoNetwork" : "OnlineNoNames";
@@ -367,11 +367,11 @@ public static class Verdicts
         // sharing point and there may be no second one at all. It is still a translator shared with others
         // (ADR 025); calling it plainly a home router would record a sharing that a change of towers makes
         // into nothing.
-        var asked = Net.Addresses.Parse(local.LocalV4);
+        var localV4 = Net.Addresses.Parse(local.LocalV4);
         // This tethered case needs all three conditions: no router found, a private or shared
         // local address, and a mobile link.
-        if (router?.Gateway is null && asked is not null
-            && Net.Addresses.Classify(asked) is AddressKind.Private or AddressKind.Shared
+        if (router?.Gateway is null && localV4 is not null
+            && Net.Addresses.Classify(localV4) is AddressKind.Private or AddressKind.Shared
             && local.Active?.Kind == LinkKind.Mobile)
             return NatKind.Shared;
 
@@ -379,7 +379,7 @@ public static class Verdicts
         var wan = Net.Addresses.Parse(router?.WanAddress);
         // The same device with nothing between it and the internet: it holds a carrier-grade address, the
         // answer is a shared one, and there is no gateway to report because the phone has none.
-        if (wan is null && asked is not null && Net.Addresses.Classify(asked) == AddressKind.Shared)
+        if (wan is null && localV4 is not null && Net.Addresses.Classify(localV4) == AddressKind.Shared)
             return NatKind.Shared;
         // Without a WAN address from the router, and outside the shared-address case just above,
         // nothing more can be told.
@@ -533,9 +533,9 @@ public static class Verdicts
             finding.WithKey("FactMapping", mapping.Done ? "ValueMapped" : "ValueNotMapped",
                 mapping.ExternalPort.ToString(CultureInfo.InvariantCulture), $"{mapping.Via}", mapping.Error.ToString(CultureInfo.InvariantCulture));
         // The value key is "Probe" plus the outcome's enum name, for example "ProbeReached".
-        foreach (var port in reach.V4?.Ports ?? ([]))
+        foreach (var port in reach.V4?.Ports ?? [])
             finding.WithKey("FactReachV4", $"Probe{port.Outcome}", port.Port.ToString(CultureInfo.InvariantCulture));
-        foreach (var port in reach.V6?.Ports ?? ([]))
+        foreach (var port in reach.V6?.Ports ?? [])
             finding.WithKey("FactReachV6", $"Probe{port.Outcome}", port.Port.ToString(CultureInfo.InvariantCulture));
         // What a family's own refusal stopped before (ADR 039): only when its probe had to be skipped.
         if (reach.V4 is null && reach.V4Refusal is { } v4r)
