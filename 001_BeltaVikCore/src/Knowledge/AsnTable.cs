@@ -139,8 +139,8 @@ public sealed class AsnTable
             });
 
             if (range.Start.AddressFamily == AddressFamily.InterNetwork)
-                v4.Add(((uint)BinaryPrimitives.ReadUInt32BigEndian(range.Start.GetAddressBytes()),
-                    (uint)BinaryPrimitives.ReadUInt32BigEndian(range.End.GetAddressBytes()),
+                v4.Add((BinaryPrimitives.ReadUInt32BigEndian(range.Start.GetAddressBytes()),
+                    BinaryPrimitives.ReadUInt32BigEndian(range.End.GetAddressBytes()),
                     range.Number));
             else
                 v6.Add((BinaryPrimitives.ReadUInt128BigEndian(range.Start.GetAddressBytes()),
@@ -203,7 +203,7 @@ public sealed class AsnTable
 
         foreach (var range in ranges)
         {
-            var candidate = (range.Start, range.End, ordinal[range.Asn]);
+            var candidate = (range.Start, range.End, System: ordinal[range.Asn]);
             if (atMax || candidate.End < next)
                 continue;
 
@@ -216,10 +216,10 @@ public sealed class AsnTable
                 open = -1;
             }
 
-            if (candidate.Item3 != open)
-                sections.Add((from, candidate.Item3));
+            if (candidate.System != open)
+                sections.Add((from, candidate.System));
 
-            open = candidate.Item3;
+            open = candidate.System;
             atMax = candidate.End == max; // ends the table, and "+1" would wrap to 0
             next = atMax ? max : candidate.End + 1;
         }

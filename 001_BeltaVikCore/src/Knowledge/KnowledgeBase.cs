@@ -69,7 +69,7 @@ public sealed class KnowledgeBase
     /// the home and the mobile lines of one AS are kept apart.
     /// </summary>
     public ObservedNetwork? ObservedFor(uint number, bool mobile) =>
-        number == 0 ? null : observed.Value.FirstOrDefault(o => o.Asn == number && o.Line == (mobile ? "mobile" : "home"));
+        number == 0 ? null : observed.Value.FirstOrDefault(o => o.Asn == number && o.Line == (mobile ? ObservedNetwork.Mobile : ObservedNetwork.Home));
 
     /// <summary>
     /// A missing networks.bin leaves the Lazy holding null, so every lookup returns null.

@@ -182,7 +182,7 @@ public sealed class RegistryWriter : IDisposable
     private readonly DateTimeOffset date;
     private readonly long header;
     private readonly List<(UInt128 Start, RegistryBlock? Block)> pending;
-    private readonly List<(UInt128 Start, long Offset)>[] index;
+    private readonly List<(UInt128 Start, long Size)>[] index;
     private int family;
     private int count;
 
@@ -229,13 +229,13 @@ public sealed class RegistryWriter : IDisposable
                 // loop in Open.
                 w.Write7BitEncodedInt(fam.Count);
                 var s = UInt128.Zero;
-                foreach (var (alphabetical, offset) in fam)
+                foreach (var (start, size) in fam)
                 {
                     // The first start is written as a difference from the previous one and the
                     // chunk size is written as is. Open sums both back up.
-                    AsnTable.WriteBig(w, alphabetical - s);
-                    w.Write7BitEncodedInt64(offset);
-                    s = alphabetical;
+                    AsnTable.WriteBig(w, start - s);
+                    w.Write7BitEncodedInt64(size);
+                    s = start;
                 }
             }
             w.Flush();
@@ -267,15 +267,15 @@ public sealed class RegistryWriter : IDisposable
                 // Deltas are taken against the chunk's first start, so the first row is written as
                 // zero.
                 var s = pending[0].Start;
-                foreach (var (alphabetical, block) in pending)
+                foreach (var (start, block) in pending)
                 {
-                    AsnTable.WriteBig(w, alphabetical - s);
+                    AsnTable.WriteBig(w, start - s);
                     // Zero marks a row without a block; any other value is the status plus one,
                     // matching Load.
                     w.Write((byte)(block is null ? 0 : 1 + (int)block.Status));
                     if (block is not null)
                         { w.Write(block.Name ?? ""); w.Write(block.Country ?? ""); }
-                    s = alphabetical;
+                    s = start;
                 }
             }
         } // the stream is disposed before we take the chunk's size, so its final block is written

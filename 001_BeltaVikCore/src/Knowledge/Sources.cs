@@ -37,10 +37,10 @@ public static partial class Sources
                 // is the third field, and the name is everything after the third comma, so commas
                 // inside a name survive.
                 int first = line.IndexOf(','), second = first < 0 ? -1 : line.IndexOf(',', first + 1),
-                    colon = second < 0 ? -1 : line.IndexOf(',', second + 1);
-                if (colon >= 0 && uint.TryParse(line.AsSpan(second + 1, colon - second - 1), out uint asn) && asn != 0)
+                    third = second < 0 ? -1 : line.IndexOf(',', second + 1);
+                if (third >= 0 && uint.TryParse(line.AsSpan(second + 1, third - second - 1), out uint asn) && asn != 0)
                 {
-                    string organisation = line[(colon + 1)..].Trim();
+                    string organisation = line[(third + 1)..].Trim();
                     // A fully quoted name is unwrapped and doubled quotes collapsed, e.g. "Example
                     // ""Net""" becomes Example "Net"; a name left empty is not counted.
                     if (organisation.Length >= 2 && organisation[0] == '"' && organisation[^1] == '"')
@@ -155,34 +155,34 @@ public static partial class Sources
     public static List<Carrier> Carriers(TextReader textpb)
     {
         List<Carrier> carriers = [];
-        // id holds the current carrier name and attribute the single tuple of the open attribute
-        // block. lastId stays true only while no unrecognised non-blank line has followed the
+        // name holds the current carrier name and tuple the single tuple of the open attribute
+        // block. onlyTuples stays true only while no unrecognised non-blank line has followed the
         // block's opening, so an attribute block with any other field records nothing.
-        string? id = null, attribute = null;
-        bool lastId = false;
+        string? name = null, tuple = null;
+        bool onlyTuples = false;
         for (string? text; (text = textpb.ReadLine()) is not null;)
         {
             string line = text.Trim();
-            if (line.StartsWith("carrier_id {", StringComparison.Ordinal)) id = null;
-            else if (line.StartsWith("carrier_name:", StringComparison.Ordinal)) id = Quoted(line);
+            if (line.StartsWith("carrier_id {", StringComparison.Ordinal)) name = null;
+            else if (line.StartsWith("carrier_name:", StringComparison.Ordinal)) name = Quoted(line);
             else if (line.StartsWith("carrier_attribute {", StringComparison.Ordinal))
             {
                 // Inside the block a first mccmnc_tuple is held and a second clears it, so a block
                 // listing exactly two tuples records neither.
-                attribute = null;
-                lastId = true;
+                tuple = null;
+                onlyTuples = true;
             }
             else if (line.StartsWith("mccmnc_tuple:", StringComparison.Ordinal))
-                attribute = attribute is null ? Quoted(line) : null;
-            else if (line == "}" && attribute is not null)
+                tuple = tuple is null ? Quoted(line) : null;
+            else if (line == "}" && tuple is not null)
             {
                 // The tuple is recorded only if a name is known and no earlier carrier has claimed
                 // it, so the first name wins.
-                if (lastId && id is not null && carriers.All(c => c.MccMnc != attribute))
-                    carriers.Add(new() { MccMnc = attribute, Name = id });
-                attribute = null;
+                if (onlyTuples && name is not null && carriers.All(c => c.MccMnc != tuple))
+                    carriers.Add(new() { MccMnc = tuple, Name = name });
+                tuple = null;
             }
-            else if (line.Length > 0 && line != "}") lastId = false;
+            else if (line.Length > 0 && line != "}") onlyTuples = false;
         }
         // Ordinal comparison puts 31026 before 310260.
         return carriers.OrderBy(c => c.MccMnc, StringComparer.Ordinal).ToList();

@@ -73,7 +73,7 @@ public sealed class UpstreamTally
                 continue;
             }
 
-            if (length > (uint)Array.MaxLength || !Read(mrt, ref body, (int)length))
+            if (length > Array.MaxLength || !Read(mrt, ref body, (int)length))
             {
                 break;
             }
@@ -265,12 +265,12 @@ public sealed class UpstreamTally
             return;
         }
 
-        if (!counts.TryGetValue(origin, out var seen))
+        if (!counts.TryGetValue(origin, out var tally))
         {
-            counts[origin] = seen = [];
+            counts[origin] = tally = [];
         }
 
-        seen[neighbour] = seen.GetValueOrDefault(neighbour) + 1;
+        tally[neighbour] = tally.GetValueOrDefault(neighbour) + 1;
     }
 
     private static bool Reserved(uint number) => number is 0 or 23456 or >= 64496 and <= 131071 or >= 4200000000;

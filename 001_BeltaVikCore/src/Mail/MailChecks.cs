@@ -5,7 +5,7 @@ using BeltaVik.Core.Net;
 namespace BeltaVik.Core.Mail;
 
 /// <summary>
-/// What an address says about itself as a postal address (T-3): can anyone connect
+/// What an address says about itself as a postal address: can anyone connect
 /// to port 25 at all, does the address reverse to a name that speaks for it, and is
 /// it on a list of addresses that distrust their mail. Wording stays sober in
 /// <see cref="BeltaVik.Server.WhatThisMeans.Describe(MailReport)" />: a home

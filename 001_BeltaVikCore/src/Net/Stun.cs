@@ -38,8 +38,8 @@ public static class Stun
         report.SecondMapped = mappedB?.ToString();
 
         if (mappedA == null || mappedB == null) return report;
-        var natted = local.Active?.Addresses.Any(a => Addresses.SameAddress(a, mappedA.Address.ToString())) == true;
-        report.Behaviour = natted && mappedA.Port == report.LocalPort ? NatBehaviour.None
+        var direct = local.Active?.Addresses.Any(a => Addresses.SameAddress(a, mappedA.Address.ToString())) == true;
+        report.Behaviour = direct && mappedA.Port == report.LocalPort ? NatBehaviour.None
                          : mappedA.Equals(mappedB) ? NatBehaviour.Easy
                          : NatBehaviour.Hard;
         return report;
@@ -94,13 +94,13 @@ public static class Stun
             {
                 using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
                 var before = await Binding(udp, target, ct);
-                if (before == null) return (wait, (bool?)null);
+                if (before == null) return (wait, Kept: (bool?)null);
                 await Task.Delay(TimeSpan.FromSeconds(wait), ct);
                 var after = await Binding(udp, target, ct);
-                return (wait, after == null ? (bool?)null : after.Equals(before));
+                return (wait, Kept: after == null ? (bool?)null : after.Equals(before));
             }));
-            report.KeptAtLeast = outcomes.Where(o => o.Item2 == true).Select(o => o.wait).DefaultIfEmpty(0).Max();
-            report.LostBefore  = outcomes.Where(o => o.Item2 == false).Select(o => o.wait).DefaultIfEmpty(0).Min();
+            report.KeptAtLeast = outcomes.Where(o => o.Kept == true).Select(o => o.wait).DefaultIfEmpty(0).Max();
+            report.LostBefore  = outcomes.Where(o => o.Kept == false).Select(o => o.wait).DefaultIfEmpty(0).Min();
         }
         catch (Exception) when (!ct.IsCancellationRequested) { }
         finally { report.LifetimeDone = true; }

@@ -60,9 +60,9 @@ public static class Gateway {
             // Walk the tree, because nests of devices exist and "first service" is not the right one.
             (string? type, string? control) service = device.Descendants()
                 .Where(e => e.Name.LocalName == "service")
-                .Select(e => (Text(e, "serviceType"), Text(e, "controlURL")))
-                .FirstOrDefault(s => s.Item1 is not null && (s.Item1.Contains(":WANIPConnection:")
-                    || s.Item1.Contains(":WANPPPConnection:")));
+                .Select(e => (type: Text(e, "serviceType"), control: Text(e, "controlURL")))
+                .FirstOrDefault(s => s.type is not null && (s.type.Contains(":WANIPConnection:")
+                    || s.type.Contains(":WANPPPConnection:")));
             if (service.type is null || service.control is null) return;
 
             // The control URL must stay on the local network, or this becomes an SSRF.
