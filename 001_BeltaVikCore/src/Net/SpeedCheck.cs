@@ -75,7 +75,7 @@ public static class SpeedCheck
             // The restarted clock covers the whole POST, including the wait for the server's
             // reply; UpMbps stays 0 unless the status is a success.
             clock.Restart();
-            using var sent = await https.PostAsync(Endpoints.Base + "/api/speed/up", new ByteArrayContent(payload), timeout.Token);
+            using var sent = await https.PostAsync(Endpoints.Base + Endpoints.Speed.POST_Up, new ByteArrayContent(payload), timeout.Token);
             if (sent.IsSuccessStatusCode) report.UpMbps = Mbps(payload.Length, clock.Elapsed);
         }
         catch (Exception) when (!ct.IsCancellationRequested) { }
