@@ -31,7 +31,7 @@ public partial class MainViewModel : ObservableObject
     private readonly HistoryStore history;
     private readonly IPlatform platform;
     private readonly Reach reach;
-    private readonly Core.Router.Leftovers leftovers;
+    private readonly Leftovers leftovers;
     private readonly Submissions submissions;
     private RunReport? lastRun;
     private int checks;
@@ -43,12 +43,12 @@ public partial class MainViewModel : ObservableObject
     public ObservableCollection<UseViewModel> Uses { get; } = new();
     public Geometry AndroidCode { get; } =
         QrCodes.For(Endpoints.Base + Endpoints.Downloads.GET_M_Platform("android"));
-    public Geometry DownloadsCode { get; } = QrCodes.For(Endpoints.Base + "/");
+    public Geometry DownloadsCode { get; } = QrCodes.For(Endpoints.Base + Endpoints.Downloads.GET_Page);
     public IReadOnlyList<Language> Languages { get; } = Services.Languages.All;
     public ObservableCollection<PathNodeViewModel> Path { get; } = new();
 
     public MainViewModel(ServerProbe server, CheckRunner runner, KnowledgeBase knowledge,
-        HistoryStore history, IPlatform platform, Reach reach, Core.Router.Leftovers leftovers,
+        HistoryStore history, IPlatform platform, Reach reach, Leftovers leftovers,
         Submissions submissions)
     {
         this.server = server;
@@ -361,7 +361,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task CopyLink()
     {
-        var link = Endpoints.Base + "/";
+        var link = Endpoints.Base + Endpoints.Downloads.GET_Page;
         if (platform.ShareLink(link, Localizer.Instance["AppName"]))
             return;
         if (Clipboard == null) return;
@@ -414,7 +414,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand] private void OpenCorrections() => OpenLink(CorrectionsUrl);
     [RelayCommand] private void OpenSource() => OpenLink(SourceUrl);
     [RelayCommand] private void OpenDownloads() => OpenLink(Endpoints.Base);
-    [RelayCommand] private void OpenPrivacy() => OpenLink(Endpoints.Base + "/privacy");
+    [RelayCommand] private void OpenPrivacy() => OpenLink(Endpoints.Base + Endpoints.Downloads.GET_Privacy);
 
     /// <summary>Opens only https web addresses.</summary>
     private void OpenLink(string url)
@@ -450,7 +450,7 @@ public partial class MainViewModel : ObservableObject
                     _ => Reachability.Offline
                 };
                 NoteVersion(run.Online?.Server);
-                Settle(NodeRole.Internet, finding.Outcome == Outcome.Good ? Outcome.Good : finding.Outcome);
+                Settle(NodeRole.Internet, finding.Outcome);
                 break;
             case CheckId.Connection:
                 DescribeDevice(run);

@@ -13,39 +13,39 @@ public partial class UseViewModel : ObservableObject
 {
     public UseViewModel(UseId id, UseFinding? use)
     {
-        Id_ = id;
-        Use_ = use;
+        Id = id;
+        Use = use;
     }
 
-    private UseId Id_ { get; }
+    private UseId Id { get; }
 
-    private UseFinding? Use_ { get; }
+    private UseFinding? Use { get; }
 
-    public string AutomationId => "use-" + Id_.ToString().ToLowerInvariant();
+    public string AutomationId => "use-" + Id.ToString().ToLowerInvariant();
 
-    public Geometry? Icon => Application.Current?.FindResource(Id_ switch { UseId.Website => "IconGlobe", UseId.RemoteAccess => "IconHouse", UseId.Files => "IconImages", UseId.GameServer => "IconGamepad2", UseId.Fediverse => "IconRss", _ => "IconMail" }) as Geometry;
+    public Geometry? Icon => Application.Current?.FindResource(Id switch { UseId.Website => "IconGlobe", UseId.RemoteAccess => "IconHouse", UseId.Files => "IconImages", UseId.GameServer => "IconGamepad2", UseId.Fediverse => "IconRss", _ => "IconMail" }) as Geometry;
 
-    public string Title => Localizer.Instance["Use" + Id_];
+    public string Title => Localizer.Instance["Use" + Id];
 
-    public string VerdictFormatted => Localizer.Instance[Use_ is null ? "OutcomeRunning" : "Verdict" + Use_.Verdict];
+    public string VerdictFormatted => Localizer.Instance[Use is null ? "OutcomeRunning" : "Verdict" + Use.Verdict];
 
-    public string Reason => Use_?.Reason is null ? "" : Localizer.Instance.Format(Use_.Reason, Use_.Args.Cast<object>().ToArray());
+    public string Reason => Use?.Reason is null ? "" : Localizer.Instance.Format(Use.Reason, Use.Args.Cast<object>().ToArray());
 
-    public string Advice => Use_?.Advice is null ? "" : Localizer.Instance.Format(Use_.Advice, Use_.Args.Cast<object>().ToArray());
+    public string Advice => Use?.Advice is null ? "" : Localizer.Instance.Format(Use.Advice, Use.Args.Cast<object>().ToArray());
 
-    public bool IsPending => Use_ is null;
+    public bool IsPending => Use is null;
 
-    public bool ShowReason => Use_?.Reason is not null;
+    public bool ShowReason => Use?.Reason is not null;
 
-    public bool ShowAdvice => Use_?.Advice is not null;
+    public bool ShowAdvice => Use?.Advice is not null;
 
-    public bool IsGood => Use_?.Verdict == UseVerdict.Possible;
+    public bool IsGood => Use?.Verdict == UseVerdict.Possible;
 
-    public bool IsCaution => Use_?.Verdict == UseVerdict.Workaround;
+    public bool IsCaution => Use?.Verdict == UseVerdict.Workaround;
 
-    public bool IsBad => Use_?.Verdict == UseVerdict.NotPossible;
+    public bool IsBad => Use?.Verdict == UseVerdict.NotPossible;
 
-    public bool IsUnknown => Use_?.Verdict == UseVerdict.CannotTell;
+    public bool IsUnknown => Use?.Verdict == UseVerdict.CannotTell;
 
     public void Refresh() => OnPropertyChanged(string.Empty);
 }

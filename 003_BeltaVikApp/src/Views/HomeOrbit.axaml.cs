@@ -44,11 +44,11 @@ public partial class HomeOrbit : Animated
         {
             // Badges sit π/3 apart. The −π/2 puts badge 0 at the top at time 0, where y = 122 − 56
             // = 66 and depth is 0.
-            var node = angle + i * System.Math.PI / 3 - System.Math.PI / 2;
-            var depth = (System.Math.Sin(node) + 1) / 2;       // 0 far side … 1 near side
+            var moonAngle = angle + i * System.Math.PI / 3 - System.Math.PI / 2;
+            var depth = (System.Math.Sin(moonAngle) + 1) / 2;       // 0 far side … 1 near side
             var moon = moons[i];
-            Canvas.SetLeft(moon, CenterX + RadiusX * System.Math.Cos(node) - MoonSize / 2);
-            Canvas.SetTop(moon, CenterY + RadiusY * System.Math.Sin(node) - MoonSize / 2);
+            Canvas.SetLeft(moon, CenterX + RadiusX * System.Math.Cos(moonAngle) - MoonSize / 2);
+            Canvas.SetTop(moon, CenterY + RadiusY * System.Math.Sin(moonAngle) - MoonSize / 2);
 
             // Far nodes shrink and dim, near nodes swell past rest size and come forward.
             // Near nodes are drawn above the centre (ZIndex 5), far nodes below it.
@@ -56,7 +56,7 @@ public partial class HomeOrbit : Animated
             // Scale runs from 0.68 on the far side to 1.10 on the near side.
             scale.ScaleX = scale.ScaleY = 0.68 + 0.42 * depth;
             moon.Opacity = 0.4 + 0.6 * depth;
-            // Depth 0.45 means sin(node) > −0.1, so badges slightly above the midline already draw
+            // Depth 0.45 means sin(moonAngle) > −0.1, so badges slightly above the midline already draw
             // over the centre.
             moon.ZIndex = depth > 0.45 ? 10 : 1;
         }

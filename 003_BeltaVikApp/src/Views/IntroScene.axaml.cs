@@ -233,16 +233,16 @@ public partial class IntroScene : Animated
 	protected override void Place(double seconds)
 	{
 		// Stars twinkle; the sparkles also grow and shrink with their brightness.
-		foreach (var (dot, rate, off1, bright) in stars)
+		foreach (var (dot, rate, off, bright) in stars)
 		{
-			double twinkle = 0.5 + 0.5 * Math.Sin(seconds * rate + off1);
+			double twinkle = 0.5 + 0.5 * Math.Sin(seconds * rate + off);
 			dot.Opacity = bright * (0.3 + 0.7 * twinkle);
 
 			if (dot is not Ellipse) ((ScaleTransform)dot.RenderTransform).ScaleX = ((ScaleTransform)dot.RenderTransform).ScaleY = 0.35 + 0.45 * twinkle;
 		}
 
-		foreach (var (dot, rate, off2) in lights)
-			dot.Opacity = 0.55 + 0.45 * Math.Sin(seconds * rate + off2);
+		foreach (var (dot, rate, off) in lights)
+			dot.Opacity = 0.55 + 0.45 * Math.Sin(seconds * rate + off);
 
 		// Three clouds sliding past at their own heights and speeds.
 		for (int i = 0; i < Clouds.Children.Count; i++)
@@ -383,9 +383,9 @@ public partial class IntroScene : Animated
 		Scan.Opacity = ScanGlow.Opacity = shelf >= 0 ? 1 : 0;
 		if (shelf >= 0)
 		{
-			int x = 12 + shelf % 3 * 14, b = 24 + shelf / 3 * 17;
-			foreach (var canary in new TranslateTransform[] { (TranslateTransform)Scan.RenderTransform, (TranslateTransform)ScanGlow.RenderTransform })
-			{ canary.X = x; canary.Y = b; }
+			int x = 12 + shelf % 3 * 14, y = 24 + shelf / 3 * 17;
+			foreach (var transform in new TranslateTransform[] { (TranslateTransform)Scan.RenderTransform, (TranslateTransform)ScanGlow.RenderTransform })
+			{ transform.X = x; transform.Y = y; }
 		}
 
 		Badge(Unsure, doubt, t - 4.4, Envelope(t, 4.4, 0.05, 7.2, 0.5));
@@ -486,7 +486,7 @@ public partial class IntroScene : Animated
 	static (Point spot, double pitch, double size) Stand(Control art, double x, double baseX, double baseY, double size, double tilt = 1)
 	{
 		var spot = new Point(x, Ground(x) + 1);
-		double pitch = tilt * Math.Asin((x - CenterX) / Radius) * CenterX / Math.PI;  // degrees
+		double pitch = tilt * Math.Asin((x - CenterX) / Radius) * 180 / Math.PI;  // degrees
 		Canvas.SetLeft(art, spot.X - baseX);
 		Canvas.SetTop(art, spot.Y - baseY);
 		art.RenderTransformOrigin = new RelativePoint(baseX, baseY, RelativeUnit.Absolute);
@@ -507,25 +507,25 @@ public partial class IntroScene : Animated
 	static Geometry Arc(Point a, Point c, Point b)
 	{
 		var geometry = new StreamGeometry();
-		using var softly = geometry.Open();
-		softly.BeginFigure(a, false);
-		softly.QuadraticBezierTo(c, b);
-		softly.EndFigure(false);
+		using var context = geometry.Open();
+		context.BeginFigure(a, false);
+		context.QuadraticBezierTo(c, b);
+		context.EndFigure(false);
 		return geometry;
 	}
 
 	// A searchlight cone, widening from where it starts to what it falls on.
 	static Geometry Funnel(Point from, Point to)
 	{
-		Vector normal = to - from;
-		var across = new Vector(-normal.Y, normal.X) / normal.Length;
+		Vector direction = to - from;
+		var across = new Vector(-direction.Y, direction.X) / direction.Length;
 		var geometry = new StreamGeometry();
-		using var softly = geometry.Open();
-		softly.BeginFigure(from + across * 3, true);
-		softly.LineTo(to + across * 30, true);
-		softly.LineTo(to - across * 30, true);
-		softly.LineTo(from - across * 3, true);
-		softly.EndFigure(true);
+		using var context = geometry.Open();
+		context.BeginFigure(from + across * 3, true);
+		context.LineTo(to + across * 30, true);
+		context.LineTo(to - across * 30, true);
+		context.LineTo(from - across * 3, true);
+		context.EndFigure(true);
 		return geometry;
 	}
 

@@ -18,13 +18,13 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
-        Resources["CardTemplate"] = new FuncDataTemplate<CardViewModel>((_, _) => (Control)XamlClosure_5.Build_2(null!));
+        Resources["CardTemplate"] = new FuncDataTemplate<CardViewModel>((_, _) => (Control)CheckCardBuilder.Build(null!));
         // The named lists, found by name: this InitializeComponent only loads the markup.
         this.Get<ItemsControl>("PathList").ItemTemplate = new FuncDataTemplate<PathNodeViewModel>((_, _) => BuildHopSection());
         this.Get<ItemsControl>("GroupList").ItemTemplate = new FuncDataTemplate<PathNodeViewModel>((_, _) => BuildGroup());
         var uses = this.Get<ItemsControl>("UseList");
         uses.ItemsPanel = new FuncTemplate<Panel?>(BuildCardsPanel);
-        uses.ItemTemplate = new FuncDataTemplate<UseViewModel>((_, _) => BuildCheckCard());
+        uses.ItemTemplate = new FuncDataTemplate<UseViewModel>((_, _) => BuildUseCard());
         this.Get<ItemsControl>("SharedList").ItemTemplate = new FuncDataTemplate<SubmissionViewModel>((_, _) => BuildSubmission());
     }
 

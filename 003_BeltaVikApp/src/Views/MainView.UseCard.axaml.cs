@@ -9,7 +9,7 @@ namespace BeltaVik.App.Views
 {
     public partial class MainView : UserControl
     {
-        private Control BuildCheckCard()
+        private Control BuildUseCard()
         {
             var card = new Border();
             card.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));

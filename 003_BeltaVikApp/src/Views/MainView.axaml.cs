@@ -14,9 +14,9 @@ namespace BeltaVik.App.Views
 {
     public partial class MainView : UserControl
     {
-        private partial class XamlClosure_5
+        private partial class CheckCardBuilder
         {
-            public static object Build_2(IServiceProvider sp)
+            public static object Build(IServiceProvider sp)
             {
                 var card = new Border();
                 card.Classes.Add("card");
