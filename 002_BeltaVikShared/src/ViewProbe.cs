@@ -3,6 +3,9 @@
  * count, and a form lists the ports to test. The result pairs each port with an outcome and lists
  * the route as hops.
  */
+using System.Security.Cryptography;
+using System.Text;
+
 namespace BeltaVik.Shared;
 
 public class ViewProbeTicket
@@ -74,5 +77,5 @@ public static class ProbeProof
     /// hex. For nonce "ab" and port 443, the hashed text is "ab|443". Changing the layout or the
     /// hex case changes every proof.
     /// </summary>
-    public static string For(byte[] key, string nonce, int port) => Convert.ToHexStringLower(System.Security.Cryptography.HMACSHA256.HashData(key, System.Text.Encoding.ASCII.GetBytes($"{nonce}|{port}")));
+    public static string For(byte[] key, string nonce, int port) => Convert.ToHexStringLower(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes($"{nonce}|{port}")));
 }
